@@ -134,7 +134,7 @@ namespace Alnonix.Modules.DBBackupRestore.Backup {
                         if (server != null) {
                             server.Errors = "Backup in progress";
                             server.Log = null;
-                            await serverDP.UpdateItemAsync(server, raiseChangedEvent: false);
+                            await serverDP.UpdateItemAsync(server, UpdateScheduler: false);
                         }
                         await lockObject.UnlockAsync();
                     }
@@ -177,7 +177,7 @@ namespace Alnonix.Modules.DBBackupRestore.Backup {
                             // LastBackup is stamped even on failure or cancel, since it records
                             // that a run happened.
                             server.LastBackup = DateTime.UtcNow;
-                            await serverDP.UpdateItemAsync(server, raiseChangedEvent: false);
+                            await serverDP.UpdateItemAsync(server, UpdateScheduler: false);
                         }
                         await lockObject.UnlockAsync();
                     }

@@ -69,13 +69,13 @@ namespace Alnonix.Modules.DBBackupRestore.Components {
                     case DataProvider.ServerEntry.ServerTypeEnum.Sql:
                         // Logging is turned off so a failing connection while rendering the form
                         // does not write log entries.
-                        dbs = await DataProvider.SQL.SQLDataProvider.GetDatabasesAsync(propAdd.Server, propAdd.Port, propAdd.UserName, propAdd.Password, enableLogging: false);
+                        dbs = await DataProvider.SQL.SQLDataProvider.GetDatabasesAsync(propAdd.Server, propAdd.Port, propAdd.UserName, propAdd.Password, ValidationOnly: false);
                         break;
                     case DataProvider.ServerEntry.ServerTypeEnum.Postgres:
-                        dbs = await DataProvider.Postgres.PostgresDataProvider.GetDatabasesAsync(propAdd.Server, propAdd.Port, propAdd.UserName, propAdd.Password, enableLogging: false);
+                        dbs = await DataProvider.Postgres.PostgresDataProvider.GetDatabasesAsync(propAdd.Server, propAdd.Port, propAdd.UserName, propAdd.Password, ValidationOnly: false);
                         break;
                     case DataProvider.ServerEntry.ServerTypeEnum.MySql:
-                        dbs = await DataProvider.MySQL.MySQLDataProvider.GetDatabasesAsync(propAdd.Server, propAdd.Port, propAdd.UserName, propAdd.Password, enableLogging: false);
+                        dbs = await DataProvider.MySQL.MySQLDataProvider.GetDatabasesAsync(propAdd.Server, propAdd.Port, propAdd.UserName, propAdd.Password, ValidationOnly: false);
                         break;
                 }
 

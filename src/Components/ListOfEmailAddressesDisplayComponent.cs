@@ -102,7 +102,7 @@ namespace Alnonix.Modules.DBBackupRestore.Components {
             try {
                 // Any failure of the opt-in lookup is swallowed, so the grid still renders and
                 // every row shows "(n/a)".
-                optInEmails = await dataProv.GetOptInStatusEmailsAsync((from l in list select l.EmailAddress).ToList(), enableLogging: false);
+                optInEmails = await dataProv.GetOptInStatusEmailsAsync((from l in list select l.EmailAddress).ToList(), FailOnError: false);
             } catch (Exception) {
                 // ignore any exceptions
             }

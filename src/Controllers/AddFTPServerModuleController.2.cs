@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel.DataAnnotations;
 using Alnonix.Modules.DBBackupRestore.DataProvider;
 using static Alnonix.Modules.DBBackupRestore.DataProvider.FTPServerEntry;
 using YetaWF.Core.Localize;

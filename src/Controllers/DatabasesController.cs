@@ -25,13 +25,13 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
         public async Task<ActionResult> DatabasesDisplay_SortFilter(GridPartialViewData gridPVData) {
             // purge: false requests the grid model without purging its cached state, which the
             // sort/filter round trip expects to keep.
-            return await GridPartialViewAsync(DatabasesDisplayComponent.GetGridModel(purge: false), gridPVData);
+            return await GridPartialViewAsync(DatabasesDisplayComponent.GetGridModel(header: false), gridPVData);
         }
 
         [ConditionalAntiForgeryToken]
         [AllowPost]
         public async Task<ActionResult> DatabasesEdit_SortFilter(GridPartialViewData gridPVData) {
-            return await GridPartialViewAsync(DatabasesEditComponent.GetGridModel(purge: false), gridPVData);
+            return await GridPartialViewAsync(DatabasesEditComponent.GetGridModel(header: false), gridPVData);
         }
     }
 }

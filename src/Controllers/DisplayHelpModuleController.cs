@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Alnonix.Modules.DBBackupRestore.DataProvider;
 using Alnonix.Modules.DBBackupRestore.Modules;
-using Alnonix.Modules.DBBackupRestore.Support;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using YetaWF.Core.Controllers;

@@ -22,13 +22,13 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
         [AllowPost]
         [ConditionalAntiForgeryToken]
         public async Task<ActionResult> ListOfEmailAddressesDisplay_SortFilter(GridPartialViewData gridPVData) {
-            return await GridPartialViewAsync(ListOfEmailAddressesDisplayComponent.GetGridModel(purge: false), gridPVData);
+            return await GridPartialViewAsync(ListOfEmailAddressesDisplayComponent.GetGridModel(header: false), gridPVData);
         }
 
         [ConditionalAntiForgeryToken]
         [AllowPost]
         public async Task<ActionResult> ListOfEmailAddressesEdit_SortFilter(GridPartialViewData gridPVData) {
-            return await GridPartialViewAsync(ListOfEmailAddressesEditComponent.GetGridModel(purge: false), gridPVData);
+            return await GridPartialViewAsync(ListOfEmailAddressesEditComponent.GetGridModel(header: false), gridPVData);
         }
 
         [ConditionalAntiForgeryToken]

@@ -25,7 +25,7 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
         public async Task<ActionResult> ListOfPhoneNumbersDisplay_SortFilter(GridPartialViewData gridPVData) {
             // Re-renders the display grid on sort/filter requests, without header, pager or
             // visible phone numbers.
-            return await GridPartialViewAsync<ListOfPhoneNumbersDisplayComponent.Entry>(ListOfPhoneNumbersDisplayComponent.GetGridModel(header: false, pager: false, showPhoneNumbers: false), gridPVData);
+            return await GridPartialViewAsync<ListOfPhoneNumbersDisplayComponent.Entry>(ListOfPhoneNumbersDisplayComponent.GetGridModel(header: false, pager: false, useSkin: false), gridPVData);
         }
         #endregion
 
@@ -35,7 +35,7 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
         [AllowPost]
         [ConditionalAntiForgeryToken]
         public async Task<ActionResult> ListOfPhoneNumbersEdit_SortFilter(GridPartialViewData gridPVData) {
-            return await GridPartialViewAsync<ListOfPhoneNumbersEditComponent.Entry>(ListOfPhoneNumbersEditComponent.GetGridModel(showChecks: false), gridPVData);
+            return await GridPartialViewAsync<ListOfPhoneNumbersEditComponent.Entry>(ListOfPhoneNumbersEditComponent.GetGridModel(header: false), gridPVData);
         }
         #endregion
 

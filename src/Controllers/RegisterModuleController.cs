@@ -17,6 +17,7 @@ using YetaWF.Core.Localize;
 using YetaWF.Modules.Identity.Modules;
 using YetaWF.Modules.Identity.Controllers;
 using YetaWF.Core.Support;
+using Alnonix.Modules.DBBackupRestore.Modules;
 
 namespace Alnonix.Modules.DBBackupRestore.Controllers {
 

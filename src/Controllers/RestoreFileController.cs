@@ -22,7 +22,7 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
         [ConditionalAntiForgeryToken]
         [ResourceAuthorize("Alnonix_DBBackupRestore-AllowRestoreFileAjax")]
         public async Task<ActionResult> RestoreFilesBrowse_GridData(GridPartialViewData gridPVData) {
-            GridDefinition gridDef = await RestoreFileEditComponent.GetGridAllFilesModelAsync(setupMode: false);
+            GridDefinition gridDef = await RestoreFileEditComponent.GetGridAllFilesModelAsync(header: false);
             return await GridPartialViewAsync(gridDef, gridPVData);
         }
 

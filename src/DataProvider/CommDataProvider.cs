@@ -245,11 +245,11 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
             Data data1 = new Data();
 
             using (ServerEntryDataProvider dataProvider = new ServerEntryDataProvider()) {
-                DataProviderGetRecords<ServerEntry> data = await dataProvider.GetItemsAsync();
+                DataProviderGetRecords<ServerEntry> data = await dataProvider.GetItemsAsync(0, 0, null, null);
                 data1.DBs = (from s in data.Data orderby s.Name select s.Name).ToList();
             }
             using (FTPServerEntryDataProvider FTPDataProvider = new FTPServerEntryDataProvider()) {
-                DataProviderGetRecords<FTPServerEntry> data = await FTPDataProvider.GetItemsAsync();
+                DataProviderGetRecords<FTPServerEntry> data = await FTPDataProvider.GetItemsAsync(0, 0, null, null);
                 data1.FTPs = (from s in data.Data orderby s.Host select s.Host).ToList();
             }
 

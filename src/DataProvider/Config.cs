@@ -182,10 +182,10 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
                 _PostgresSupported = false;
                 Config config = await GetConfigAsync();
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
-                    if (!String.IsNullOrWhiteSpace(config.PostgresPgDumpWindows) && File.Exists(config.PostgresPgDumpWindows))
+                    if (!String.IsNullOrWhiteSpace(config.PostgresPgDumpWindows) && System.IO.File.Exists(config.PostgresPgDumpWindows))
                         _PostgresSupported = true;
                 } else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) {
-                    if (!String.IsNullOrWhiteSpace(config.PostgresPgDumpLinux) && File.Exists(config.PostgresPgDumpLinux))
+                    if (!String.IsNullOrWhiteSpace(config.PostgresPgDumpLinux) && System.IO.File.Exists(config.PostgresPgDumpLinux))
                         _PostgresSupported = true;
                 }
             }
@@ -202,10 +202,10 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
                 _MySQLSupported = false;
                 Config config = await GetConfigAsync();
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
-                    if (!String.IsNullOrWhiteSpace(config.MySQLDumpWindows) && File.Exists(config.MySQLDumpWindows))
+                    if (!String.IsNullOrWhiteSpace(config.MySQLDumpWindows) && System.IO.File.Exists(config.MySQLDumpWindows))
                         _MySQLSupported = true;
                 } else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) {
-                    if (!String.IsNullOrWhiteSpace(config.MySQLDumpLinux) && File.Exists(config.MySQLDumpLinux))
+                    if (!String.IsNullOrWhiteSpace(config.MySQLDumpLinux) && System.IO.File.Exists(config.MySQLDumpLinux))
                         _MySQLSupported = true;
                 }
             }

@@ -123,10 +123,10 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
             CommDataProvider commDP = new CommDataProvider();
             // track:false is passed for both emails and phone numbers; a null result means the
             // service could not be contacted.
-            EmailOptInStatusList? emails = await commDP.AddOptInStatusEmailsAsync(data.NotificationEmails.Select(e => e.Email).ToList(), track: false);
+            CommDataProvider.OptInEmailsResponse? emails = await commDP.AddOptInStatusEmailsAsync(data.NotificationEmails.Select(e => e.Email).ToList(), FailOnError: false);
             if (emails == null)
                 throw new Error(this.__ResStr("noCommEmail", "The email addresses have been saved but we can't contact {0} right now to update the opt-in status", "https://backupservice.example"));
-            PhoneOptInStatusList? phones = await commDP.AddOptInStatusSMSAsync(data.NotificationPhones.Select(e => e.PhoneNumber).ToList(), track: false);
+            CommDataProvider.OptInSMSResponse? phones = await commDP.AddOptInStatusSMSAsync(data.NotificationPhones.Select(e => e.PhoneNumber).ToList(), FailOnError: false);
             if (phones == null)
                 throw new Error(this.__ResStr("noCommPhone", "The phone numbers have been saved but we can't contact {0} right now to update the opt-in status", "https://backupservice.example"));
         }
@@ -157,7 +157,7 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
 
         public async Task VerifyAddDatabaseServerAsync() {
             CommDataProvider commDP = new CommDataProvider();
-            CommDataProvider.AccountInfoDated accountInfo = await commDP.GetCachedAccountInfo(refresh: false);
+            CommDataProvider.AccountInfoDated accountInfo = await commDP.GetCachedAccountInfo(ForceCurrent: false);
             int maxDBs = accountInfo.Features.DB;
             int currentDBs = await GetCurrentDatabaseServersAsync();
             // A limit of 0 means unlimited. With limit 3 and 3 servers stored, adding a fourth

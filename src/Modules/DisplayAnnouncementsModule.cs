@@ -1,3 +1,11 @@
+using Alnonix.Modules.DBBackupRestore.DataProvider;
+using Alnonix.Modules.DBBackupRestore.Views;
+using YetaWF.Core.Models;
+using YetaWF.Core.Packages;
+using YetaWF.Core.Pages;
+using YetaWF.Core.Skins;
+using YetaWF.Core.Support;
+using YetaWF.Core.Utility;
 using System;
 using YetaWF.Core.IO;
 using YetaWF.Core.Localize;

@@ -50,7 +50,7 @@ namespace Alnonix.Modules.DBBackupRestore.Scheduler {
                 foreach (DataProvider.ServerEntry server in dueServers) {
                     Logging.AddLog("Scheduler started backup of " + server.Name);
                     Backup.BackupAll backAll = new Backup.BackupAll();
-                    Results results = await backAll.BackupAsync(server, evnt.Log, true);
+                    Backup.BackupAll.BackupInfo results = await backAll.BackupAsync(server, evnt.Log, true);
                     foreach (string message in results.ErrorMessages)
                         Logging.AddErrorLog(message);
                     Logging.AddLog("Scheduler ended backup of " + server.Name);

@@ -59,7 +59,7 @@ namespace Alnonix.Modules.DBBackupRestore.Scheduler {
                     Restore.RestoreDatabase restDB = new Restore.RestoreDatabase();
                     // Errors are reported in the results rather than thrown, and each one is
                     // logged.
-                    Results results = await restDB.RestoreAsync(serverEntry, ServerRestoreDB, ServerRestoreFileName, evnt.Log, true);
+                    Backup.BackupAll.BackupInfo results = await restDB.RestoreAsync(serverEntry, ServerRestoreDB, ServerRestoreFileName, evnt.Log, true);
                     foreach (string message in results.ErrorMessages)
                         Logging.AddErrorLog(message);
                 } catch (Exception) {
