@@ -240,6 +240,7 @@ namespace YetaWF.Core.Views.Shared {
     public static class PageRenderer {
 
         public const string ModuleKey = "YetaWF_Module";
+        public const string PageUrlKey = "YetaWF_PageUrl";
         private static readonly string[] FormViews = { "Add", "Edit", "EditApply" };
 
         /// <summary>Links to every module page, shown on each page (set by the site).</summary>
@@ -296,7 +297,7 @@ namespace YetaWF.Core.Views.Shared {
             StringBuilder sb = new StringBuilder();
             string controller = (string)context.GetRouteValue("controller");
             string area = (string)context.GetRouteValue("area") ?? Packages.Package.GetPackageFromType(module.GetType()).AreaName;
-            string returnUrl = context.Request.HasFormContentType && context.Request.Form.ContainsKey("__returnUrl") ? context.Request.Form["__returnUrl"].ToString() : context.Request.Path + context.Request.QueryString;
+            string returnUrl = context.Request.HasFormContentType && context.Request.Form.ContainsKey("__returnUrl") ? context.Request.Form["__returnUrl"].ToString() : context.Items[PageUrlKey] as string ?? context.Request.Path + context.Request.QueryString;
             if (form) {
                 sb.Append($"<form class='yt_form' method='post' enctype='multipart/form-data' action='/{HE(area)}/{HE(controller)}/{HE(actionName.EndsWith("_Partial") ? actionName : actionName + "_Partial")}'>\n");
                 sb.Append($"<input type='hidden' name='__returnUrl' value='{HE(returnUrl)}' />\n");
