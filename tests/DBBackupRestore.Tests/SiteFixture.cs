@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using YetaWF.Core.Support;
 
@@ -38,6 +39,7 @@ namespace DBBackupRestore.Tests {
             Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => {
                 b.UseSetting("DataFolder", DataFolder);
                 b.UseSetting("Alnonix_DBBackupRestore:BackupLog", DataFolder);
+                b.ConfigureServices(s => s.AddControllers().AddApplicationPart(typeof(TestAccountController).Assembly));
             });
             Factory.UseKestrel(o => o.Listen(IPAddress.Loopback, port));
             Factory.StartServer();
