@@ -140,12 +140,16 @@ namespace YetaWF.Core.Image {
         public static void AddHandler(string type, GetImageInBytesAsync getBytesAsync = null, GetImageAsFileAsync getAsFileAsync = null) {
             lock (Handlers) { Handlers[type] = getAsFileAsync; }
         }
-        /// <summary>The file of an image, or null when no handler finds it.</summary>
+        /// <summary>The file of an image, or null when no handler finds it (or its handler fails on the name).</summary>
         public static async Task<string> GetImageFileAsync(string type, string location, string name) {
             GetImageAsFileAsync handler;
             lock (Handlers) { Handlers.TryGetValue(type ?? "", out handler); }
             if (handler == null) return null;
-            GetImageAsFileInfo info = await handler(name, location);
+            GetImageAsFileInfo info;
+            try { info = await handler(name, location); } catch (Exception exc) {
+                Logging.AddErrorLog($"Image {type} {name} not found - {ErrorHandling.FormatExceptionMessage(exc)}");
+                return null; // a handler refusing the name finds no file
+            }
             return info.Success && System.IO.File.Exists(info.File) ? info.File : null;
         }
     }
