@@ -86,7 +86,7 @@ namespace YetaWF.Core.Controllers {
             if (res != null) allowed = allowed && Resource.HasRole(User, Resource.AdministratorLevel);
             if (!allowed) {
                 if (User?.Identity?.IsAuthenticated != true)
-                    context.Result = new RedirectResult(Manager.CurrentSite.LoginUrl + "?returnUrl=" + Uri.EscapeDataString(Request.Path + Request.QueryString));
+                    context.Result = new RedirectResult(Manager.CurrentSite.LoginUrl + "?returnUrl=" + Uri.EscapeDataString(HttpContext.Items[PageRenderer.PageUrlKey] as string ?? Request.Path + Request.QueryString));
                 else
                     context.Result = new ContentResult { StatusCode = 403, ContentType = "text/html", Content = PageRenderer.ErrorPage("Access denied - You don't have permission to use this function") };
                 return;
