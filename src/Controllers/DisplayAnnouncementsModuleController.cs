@@ -173,11 +173,11 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
         /// config is saved even when nothing changed, and a missing config is ignored.
         /// </summary>
         [AllowPost]
-        public async Task<ActionResult> Dismiss(DisplayAnnouncementsView.AnnouncementTypeEnum type) {
+        public async Task<ActionResult> Dismiss(DisplayAnnouncementsView.AnnouncementTypeEnum importance) {
             using (ConfigDataProvider configDP = new ConfigDataProvider()) {
                 Config config = await configDP.GetItemAsync();
                 if (config != null) {
-                    switch (type) {
+                    switch (importance) {
                         case DisplayAnnouncementsView.AnnouncementTypeEnum.Application:
                             config.ApplicationAnnouncementDismissed = DateTime.UtcNow;
                             break;
