@@ -72,6 +72,15 @@ namespace Alnonix.Modules.DBBackupRestore.Restore {
         }
 
         /// <summary>
+        /// Where a file of the archive is unpacked: under its own name, or a new one when a file of that
+        /// name (e.g. an uploaded .bak) is in the folder already, as the unpacked file is deleted afterwards.
+        /// </summary>
+        private static string UnpackTarget(string folder, string name) {
+            string target = Path.Combine(folder, name);
+            return File.Exists(target) ? Path.Combine(folder, Guid.NewGuid().ToString("N") + "_" + name) : target;
+        }
+
+        /// <summary>
         /// Extracts the .bak file held in a .zip, .tar or .tar.gz archive into the folder and
         /// returns its path.
         /// </summary>
@@ -80,7 +89,7 @@ namespace Alnonix.Modules.DBBackupRestore.Restore {
                 using (ZipArchive zip = ZipFile.OpenRead(archive)) {
                     ZipArchiveEntry entry = zip.Entries.FirstOrDefault(e => e.Name.ToLower().EndsWith(".bak")) ?? zip.Entries.FirstOrDefault(e => e.Name != "")
                         ?? throw new Error(this.__ResStr("emptyArchive", "The file {0} contains no backup file", Path.GetFileName(archive)));
-                    string target = Path.Combine(folder, Path.GetFileName(entry.Name));
+                    string target = UnpackTarget(folder, Path.GetFileName(entry.Name));
                     entry.ExtractToFile(target, true);
                     return target;
                 }
@@ -91,7 +100,7 @@ namespace Alnonix.Modules.DBBackupRestore.Restore {
                     TarEntry? entry;
                     while ((entry = tar.GetNextEntry()) != null) {
                         if (entry.IsDirectory) continue;
-                        string target = Path.Combine(folder, Path.GetFileName(entry.Name));
+                        string target = UnpackTarget(folder, Path.GetFileName(entry.Name));
                         using (Stream output = File.Create(target))
                             tar.CopyEntryContents(output);
                         return target;
