@@ -75,7 +75,7 @@ namespace YetaWF.Modules.ComponentsHTML.Components {
                     if (!edit) {
                         if (uiHint == "Url" && s != "") return $"<a href='{HE(s)}'>{HE(s)}</a>";
                         if (uiHint == "Password20") return "";
-                        return $"<span class='yt_text'>{HE(s)}</span>";
+                        return $"<span class='yt_text'{attrs}>{HE(s)}</span>";
                     }
                     string type = uiHint == "Password20" ? "password" : uiHint == "Email" ? "email" : "text";
                     int max = MaxLength(pi);
@@ -152,7 +152,9 @@ namespace YetaWF.Modules.ComponentsHTML.Components {
                 case "FileUpload1": {
                     FileUpload1 u = value as FileUpload1;
                     if (u == null) return "";
-                    return $"<div class='yt_fileupload1' data-saveurl='{HE(u.SaveURL)}' data-removeurl='{HE(u.RemoveURL)}'><input type='file' name='__filename' />"
+                    // the site's client script sends the file to SaveURL and runs the script of the answer (without it, the form posts there)
+                    YetaWFManager.Manager.ScriptManager.AddFile("/yetawf.js");
+                    return $"<div class='yt_fileupload1' data-saveurl='{HE(u.SaveURL)}' data-removeurl='{HE(u.RemoveURL)}'{(u.SerializeForm ? " data-serializeform='true'" : "")}><input type='file' name='__filename' />"
                         + $"<input type='submit' formaction='{HE(u.SaveURL)}' formenctype='multipart/form-data' value='{HE(u.SelectButtonText ?? "Upload")}' /> <span>{HE(u.DropFilesText)}</span></div>";
                 }
                 case "ModuleAction":
@@ -198,6 +200,8 @@ namespace YetaWF.Modules.ComponentsHTML.Components {
             if (mode == ModuleAction.RenderModeEnum.IconsOnly && icon == "") text = HE(action.LinkText);
             string confirm = string.IsNullOrEmpty(action.ConfirmationText) ? "" : $" onclick=\"return confirm('{HE(Utility.JserEncode(action.ConfirmationText))}');\"";
             if ((action.Style & (ModuleAction.ActionStyleEnum.Post | ModuleAction.ActionStyleEnum.Forms | ModuleAction.ActionStyleEnum.Login)) != 0) {
+                if (YetaWFManager.HaveManager && YetaWFManager.Manager.InForm)
+                    return $"<button type='submit' formmethod='post' formaction='{HE(url)}' formnovalidate title='{HE(action.Tooltip)}'{confirm}>{icon}{text}</button>";
                 string path = url, query = "";
                 int q = url.IndexOf('?');
                 if (q >= 0) { path = url.Substring(0, q); query = url.Substring(q + 1); }

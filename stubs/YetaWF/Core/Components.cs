@@ -228,6 +228,11 @@ namespace YetaWF.Core.Components {
                 return await CoreRenderer(uiHint, edit, container, pi, fieldName, value, htmlAttributes);
             }
             YetaWFComponentBase comp = (YetaWFComponentBase)Activator.CreateInstance(compType);
+            // the package's client script of the template (Addons/_Templates/{template}/*.js), loaded by the page
+            string scripts = System.IO.Path.Combine(AppContext.BaseDirectory, "Addons", "_Templates", comp.GetTemplateName());
+            if (YetaWFManager.HaveManager && System.IO.Directory.Exists(scripts))
+                foreach (string js in System.IO.Directory.GetFiles(scripts, "*.js").Order())
+                    YetaWFManager.Manager.ScriptManager.AddFile($"/Addons/{comp.GetPackage().AreaName}/_Templates/{comp.GetTemplateName()}/{System.IO.Path.GetFileName(js)}");
             comp.PropData = pi != null ? new PropertyData(pi) : null;
             comp.PropertyName = pi?.Name;
             comp.FieldName = fieldName;

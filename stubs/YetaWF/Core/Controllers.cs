@@ -305,7 +305,10 @@ namespace YetaWF.Core.Views.Shared {
             List<string> errors = modelState == null ? new List<string>() :
                 modelState.Where(kv => kv.Value.Errors.Count > 0 && (kv.Key == "" || model?.GetType().GetProperty(kv.Key.Split('.', '[')[0]) == null)).SelectMany(kv => kv.Value.Errors.Select(e => e.ErrorMessage)).ToList();
             if (errors.Count > 0) sb.Append("<div class='yt_error alert alert-danger'>" + string.Join("<br />", errors.Select(HE)) + "</div>");
-            if (model != null) sb.Append(await PropertyListAsync(model, form, modelState));
+            YetaWFManager.Manager.InForm = form;
+            try {
+                if (model != null) sb.Append(await PropertyListAsync(model, form, modelState));
+            } finally { YetaWFManager.Manager.InForm = false; }
             if (form && module.ShowFormButtons) {
                 PropertyInfo submitShown = model?.GetType().GetProperty("__submitShown");
                 string submit = model?.GetType().GetProperty("__submit")?.GetValue(model) as string ?? (viewName == "Add" ? "Add" : "Save");

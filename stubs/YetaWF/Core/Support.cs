@@ -22,11 +22,17 @@ namespace YetaWF.Core.Support {
         public string LoginUrl { get; set; } = "/User/Login";
     }
 
-    /// <summary>Collects the script statements that components queue; the page emits them at its end.</summary>
+    /// <summary>Collects the script files and statements that components queue; the page emits them at its end.</summary>
     public class ScriptManager {
+        private readonly List<string> Files = new List<string>();
         private readonly List<string> Last = new List<string>();
         public void AddLast(string script) { Last.Add(script); }
-        public string Render() { return Last.Count == 0 ? "" : "<script>\n" + string.Join("\n", Last) + "\n</script>"; }
+        /// <summary>A script file the page loads (once) before the queued statements.</summary>
+        public void AddFile(string url) { if (!Files.Contains(url)) Files.Add(url); }
+        public string Render() {
+            return string.Concat(Files.Select(f => $"<script src='{WebUtility.HtmlEncode(f)}'></script>\n"))
+                + (Last.Count == 0 ? "" : "<script>\n" + string.Join("\n", Last) + "\n</script>");
+        }
     }
 
     /// <summary>Per request (or per scheduler run) context: site, user, session, scripts and nested field prefixes.</summary>
@@ -59,6 +65,8 @@ namespace YetaWF.Core.Support {
         public SiteDefinition CurrentSite { get { return Site; } }
         public ScriptManager ScriptManager { get; } = new ScriptManager();
         public bool EditMode { get; set; }
+        /// <summary>Set while a form view renders its fields: actions then post with the form's buttons, as forms can't nest.</summary>
+        public bool InForm { get; set; }
 
         public System.Security.Claims.ClaimsPrincipal User { get { return CurrentContext?.User; } }
         public bool HaveUser { get { return User?.Identity?.IsAuthenticated == true; } }

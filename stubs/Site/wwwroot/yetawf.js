@@ -1,0 +1,28 @@
+// Stand-in for the host's client script: the $YetaWF calls found in the module's answers, and the upload
+// control (FileUpload1), which sends the chosen file (with the form's fields when data-serializeform is set)
+// to its SaveURL and runs the script of the answer.
+var $YetaWF = {
+    confirm: function (message, title, onOk) { window.alert(message); if (onOk) onOk(); },
+    reloadPage: function () { window.location.reload(); }
+};
+
+document.addEventListener("click", function (ev) {
+    var button = ev.target.closest(".yt_fileupload1 input[type=submit]");
+    if (!button) return;
+    ev.preventDefault();
+    var div = button.closest(".yt_fileupload1");
+    var input = div.querySelector("input[type=file]");
+    if (input.files.length === 0) return;
+    var data = div.dataset.serializeform ? new FormData(button.form) : new FormData();
+    if (!div.dataset.serializeform) data.append(input.name, input.files[0]);
+    fetch(div.dataset.saveurl, { method: "POST", body: data })
+        .then(function (resp) {
+            if (resp.ok) return resp.json();
+            return resp.text().then(function (text) {
+                var error = new DOMParser().parseFromString(text, "text/html").querySelector(".yt_error");
+                throw new Error(error ? error.textContent : text);
+            });
+        })
+        .then(function (answer) { if (answer.Result) new Function(answer.Result)(); })
+        .catch(function (e) { window.alert(e.message); });
+});
