@@ -509,6 +509,9 @@ namespace Alnonix.Modules.DBBackupRestore.Backup {
             }
 
             if (fileToCopy == null) {
+                // The temp dump takes BackupPathBak over from the folder's dump, which is kept or removed here.
+                if (info.BackupPathBak != null && !info.KeepBak) File.Delete(info.BackupPathBak);
+                info.KeepBak = false;
                 // Create SQL database file using the system temp folder
                 string tempFolder = System.IO.Path.GetTempPath();
                 try {
@@ -559,7 +562,6 @@ namespace Alnonix.Modules.DBBackupRestore.Backup {
             // yyyyMMdd HHmmss MySQL". DeleteExpiredFiles and DeleteExpiredFTPFilesAsync rely on
             // that prefix to find old backups. The timestamp is UTC and has one-second resolution.
             string backupFileNoExt = this.MakeValidFileName($"{server.Name} {dbName} {DateTime.UtcNow.ToString("yyyyMMdd HHmmss")} MySQL");
-            string? backupPathZip = null;
             try {
                 info.BackupPathBak = System.IO.Path.Combine(targetPath, backupFileNoExt + ".mysql");
                 Config config = await ConfigDataProvider.GetConfigAsync();
@@ -608,7 +610,7 @@ namespace Alnonix.Modules.DBBackupRestore.Backup {
                                 await zip.SaveAsync(info.BackupPathZip);
                             }
                         }
-                        return backupPathZip;
+                        return info.BackupPathZip;
                     case ServerEntry.CompressFormatEnum.Tar:
                         info.BackupPathTar = System.IO.Path.Combine(targetPath, backupFileNoExt + ".tar");
                         info.AddInfo($"Compressing to {info.BackupPathTar}");
@@ -818,6 +820,9 @@ namespace Alnonix.Modules.DBBackupRestore.Backup {
                     break;
             }
             if (fileToCopy == null) {
+                // The temp dump takes BackupPathBak over from the folder's dump, which is kept or removed here.
+                if (info.BackupPathBak != null && !info.KeepBak) File.Delete(info.BackupPathBak);
+                info.KeepBak = false;
                 string tempFolder = System.IO.Path.GetTempPath();
                 try {
                     await BackupPostgresDatabaseToFileAsync(server, info, dbName, tempFolder, server.FTPCompressFormat);

@@ -310,8 +310,8 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
             }
             if (server.MonthlyDay != null) {
                 int day = server.MonthlyDay.Value;
-                // The clamp uses the current month's length, and AddMonths below clamps again for
-                // a shorter following month.
+                // The clamp uses the current month's length; the following month below is clamped
+                // to its own length.
                 day = Math.Max(1, Math.Min(day, DateTime.DaysInMonth(nowTimeBase.Year, nowTimeBase.Month))); // make sure it's within reason
                 DateTime dt = new DateTime(nowTimeBase.Year, nowTimeBase.Month, day, server.MonthlyTimeOfDay.Hours, server.MonthlyTimeOfDay.Minutes, server.MonthlyTimeOfDay.Seconds);
                 DateTime backup = dt.ToUniversalTime();
@@ -319,7 +319,8 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
                     earliestBackup = backup;
                 else {
                     // same day, but next month
-                    backup = backup.AddMonths(1);
+                    DateTime next = new DateTime(nowTimeBase.Year, nowTimeBase.Month, 1).AddMonths(1);
+                    backup = new DateTime(next.Year, next.Month, Math.Max(1, Math.Min(server.MonthlyDay.Value, DateTime.DaysInMonth(next.Year, next.Month))), server.MonthlyTimeOfDay.Hours, server.MonthlyTimeOfDay.Minutes, server.MonthlyTimeOfDay.Seconds).ToUniversalTime();
                     if (backup >= now && backup < earliestBackup) // on or after 'now' and earlier than anything we've seen so far
                         earliestBackup = backup;
                 }
