@@ -231,7 +231,7 @@ namespace DBBackupRestore.Tests {
             info = await BackupAsync("mydown");
             Assert.False(info.Success);
             Assert.Contains("/usr/bin/mysqldump", info.ErrorMessages.Single());
-            Assert.Contains($"-P{my.MySQLPort}", info.ErrorMessages.Single());
+            Assert.Contains("Can't connect to server on '127.0.0.1'", info.ErrorMessages.Single());
             info = await BackupAsync("sqlnodb");
             Assert.False(info.Success);
             Assert.Contains("Database 'nosuchdb' does not exist", info.ErrorMessages.Single());
