@@ -69,13 +69,14 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
                 model.SetData(data);
 
                 switch ( await ftpDP.UpdateItemAsync(data) ) {
-                    // Any status other than OK or NewKeyExists is treated like a deleted record,
+                    // Any status other than OK, NewKeyExists or DuplicateKey is treated like a deleted record,
                     // so an unknown result never reports success.
                     default:
                     case UpdateStatusEnum.RecordDeleted:
                     ModelState.AddModelError("Name", this.__ResStr("alreadyDeleted", "The FTP server {0} has been removed and can no longer be updated", model.Host));
                     return PartialView(model);
-                    // The update can fail when another server entry already uses the same key.
+                    // The update can fail when another server entry already uses the same key or host.
+                    case UpdateStatusEnum.DuplicateKey:
                     case UpdateStatusEnum.NewKeyExists:
                     ModelState.AddModelError("Name", this.__ResStr("alreadyExists", "FTP server {0} already exists", model.Host));
                     return PartialView(model);

@@ -36,6 +36,7 @@ Assembly package = typeof(Alnonix.Modules.DBBackupRestore.Controllers.AreaRegist
 builder.Services.AddControllers(options => {
     options.ModelMetadataDetailsProviders.Add(new Site.CaptionMetadataProvider());
     options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
+    options.SuppressAsyncSuffixInActionNames = false; // actions are reached by their full method names
 }).AddApplicationPart(package).AddApplicationPart(typeof(YetaWFController).Assembly);
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();

@@ -210,8 +210,8 @@ namespace YetaWF.Core.Models.Attributes {
         public string Message { get; }
         public string MessageWithField { get; }
         public string MessageWithValue { get; }
-        public RegexValidationBaseAttribute(string pattern, string message, string messageWithField, string messageWithValue) : base(message) {
-            Pattern = pattern; Message = message; MessageWithField = messageWithField; MessageWithValue = messageWithValue;
+        public RegexValidationBaseAttribute(string pattern, string message, string messageWithField, string messageWithValue) {
+            ErrorMessage = message; Pattern = pattern; Message = message; MessageWithField = messageWithField; MessageWithValue = messageWithValue;
         }
         public override bool IsValid(object value) {
             if (value is not string s || string.IsNullOrWhiteSpace(s)) return true;

@@ -228,6 +228,7 @@ namespace YetaWF.Core.Components {
                 return await CoreRenderer(uiHint, edit, container, pi, fieldName, value, htmlAttributes);
             }
             YetaWFComponentBase comp = (YetaWFComponentBase)Activator.CreateInstance(compType);
+            if (YetaWFManager.HaveManager) YetaWFManager.Manager.ScriptManager.AddTemplate(comp.GetPackage().AreaName, comp.GetTemplateName());
             comp.PropData = pi != null ? new PropertyData(pi) : null;
             comp.PropertyName = pi?.Name;
             comp.FieldName = fieldName;

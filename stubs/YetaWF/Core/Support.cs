@@ -25,8 +25,17 @@ namespace YetaWF.Core.Support {
     /// <summary>Collects the script statements that components queue; the page emits them at its end.</summary>
     public class ScriptManager {
         private readonly List<string> Last = new List<string>();
+        private readonly List<string> Files = new List<string>();
         public void AddLast(string script) { Last.Add(script); }
-        public string Render() { return Last.Count == 0 ? "" : "<script>\n" + string.Join("\n", Last) + "\n</script>"; }
+        /// <summary>A package component was rendered: its template's script (Addons/{area}/_Templates/{name}/{name}.js) is loaded when there is one.</summary>
+        public void AddTemplate(string area, string templateName) {
+            string url = $"/Addons/{area}/_Templates/{templateName}/{templateName}.js";
+            if (!Files.Contains(url) && YetaWFManager.RootFolderWebProject != null && File.Exists(Utility.UrlToPhysical(url))) Files.Add(url);
+        }
+        public string Render() {
+            return string.Concat(Files.Select(f => $"<script src='{WebUtility.HtmlEncode(f)}'></script>\n"))
+                + (Last.Count == 0 ? "" : "<script>\n" + string.Join("\n", Last) + "\n</script>");
+        }
     }
 
     /// <summary>Per request (or per scheduler run) context: site, user, session, scripts and nested field prefixes.</summary>
