@@ -158,7 +158,7 @@ namespace Alnonix.Modules.DBBackupRestore.Components {
                     if (serverEmail.Status == "AwaitOptIn") { 
                         entry.Resend = new ModuleAction() {
                             Url = Utility.UrlFor(typeof(ListOfEmailAddressesController), nameof(ListOfEmailAddressesController.ResendOptinMessage)),
-                            QueryArgs = new { Email = entry.Email },
+                            QueryArgs = new { EmailAddress = entry.Email },
                             Image = await skinImages.FindIcon_PackageAsync(@"Email.png", AreaRegistration.CurrentPackage),
                             LinkText = __ResStr("resendLink", "Resend Opt-In Email"),
                             MenuText = __ResStr("resendText", "Resend Opt-In Email"),
