@@ -1,7 +1,8 @@
-// Stand-in for the host's client script: the $YetaWF calls found in the module's answers, and the upload
-// control (FileUpload1), which sends the chosen file (with the form's fields when data-serializeform is set)
-// to its SaveURL and runs the script of the answer.
+// Stand-in for the host's client script, loaded by every page: the $YetaWF calls found in the module's answers
+// (alert, confirm, reloadPage), and the upload control (FileUpload1), which sends the chosen file (with the form's
+// fields when data-serializeform is set) to its SaveURL and runs the script of the answer.
 var $YetaWF = {
+    alert: function (message, title) { window.alert(title ? title + "\n\n" + message : message); },
     confirm: function (message, title, onOk) { window.alert(message); if (onOk) onOk(); },
     reloadPage: function () { window.location.reload(); }
 };

@@ -271,7 +271,10 @@ namespace YetaWF.Core.Views.Shared {
                     sb.Append("<div class='t_modulelinks'>" + string.Join(" ", menu.Select(a => CoreComponents.RenderAction(a, ModuleAction.RenderModeEnum.LinkAndIcon))) + "</div>");
             }
             sb.Append("</div>\n");
-            if (YetaWFManager.HaveManager) sb.Append(YetaWFManager.Manager.ScriptManager.Render());
+            if (YetaWFManager.HaveManager) {
+                YetaWFManager.Manager.ScriptManager.AddFile("/yetawf.js"); // the page functions ($YetaWF) the module's answers call
+                sb.Append(YetaWFManager.Manager.ScriptManager.Render());
+            }
             sb.Append("\n</body></html>");
             return sb.ToString();
         }
@@ -286,6 +289,12 @@ namespace YetaWF.Core.Views.Shared {
         }
 
         public static async Task<string> RenderViewAsync(ModuleDefinition module, string viewName, object model, ModelStateDictionary modelState, HttpContext context, string actionName) {
+            // the package's client script of the module (Addons/_Modules/{module name without "Module"}/*.js), loaded by the page
+            string moduleName = module.GetType().Name.EndsWith("Module") ? module.GetType().Name[..^"Module".Length] : module.GetType().Name;
+            string scripts = System.IO.Path.Combine(AppContext.BaseDirectory, "Addons", "_Modules", moduleName);
+            if (YetaWFManager.HaveManager && System.IO.Directory.Exists(scripts))
+                foreach (string js in System.IO.Directory.GetFiles(scripts, "*.js").Order())
+                    YetaWFManager.Manager.ScriptManager.AddFile($"/Addons/{Packages.Package.GetPackageFromType(module.GetType()).AreaName}/_Modules/{moduleName}/{System.IO.Path.GetFileName(js)}");
             // a view class of this name
             Type viewType = module.GetType().Assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && typeof(YetaWFView).IsAssignableFrom(t)
                 && ((YetaWFView)Activator.CreateInstance(t)).GetViewName() == viewName);

@@ -27,10 +27,9 @@ Alnonix_DBBackupRestore.listEdit = Alnonix_DBBackupRestore.listEdit || function 
         form.append(postName, input.value.trim());
         fetch(setup.AddUrl, { method: "POST", body: form }).then(function (resp) {
             return resp.text().then(function (text) {
-                if (!resp.ok) { alert(text); return; }
+                if (!resp.ok) { $YetaWF.alert(text, "Error"); return; }
                 if (text.indexOf("\"JS:") === 0) { // a script answer, e.g. $YetaWF.alert(message, title)
-                    var $YetaWF = { alert: function (message) { alert(message); } };
-                    eval(JSON.parse(text).substring(3));
+                    new Function(JSON.parse(text).substring(3))();
                     return;
                 }
                 grid.querySelector("tbody").insertAdjacentHTML("beforeend", text);
