@@ -228,8 +228,12 @@ namespace YetaWF.Core.Components {
                 return await CoreRenderer(uiHint, edit, container, pi, fieldName, value, htmlAttributes);
             }
             YetaWFComponentBase comp = (YetaWFComponentBase)Activator.CreateInstance(compType);
-            // the package's client script of the template (Addons/_Templates/{template}/*.js), loaded by the page
-            string scripts = System.IO.Path.Combine(AppContext.BaseDirectory, "Addons", "_Templates", comp.GetTemplateName());
+            // the package's client scripts (Addons/*.js) and those of the template (Addons/_Templates/{template}/*.js), loaded by the page
+            string addons = System.IO.Path.Combine(AppContext.BaseDirectory, "Addons");
+            if (YetaWFManager.HaveManager && System.IO.Directory.Exists(addons))
+                foreach (string js in System.IO.Directory.GetFiles(addons, "*.js").Order())
+                    YetaWFManager.Manager.ScriptManager.AddFile($"/Addons/{comp.GetPackage().AreaName}/{System.IO.Path.GetFileName(js)}");
+            string scripts = System.IO.Path.Combine(addons, "_Templates", comp.GetTemplateName());
             if (YetaWFManager.HaveManager && System.IO.Directory.Exists(scripts))
                 foreach (string js in System.IO.Directory.GetFiles(scripts, "*.js").Order())
                     YetaWFManager.Manager.ScriptManager.AddFile($"/Addons/{comp.GetPackage().AreaName}/_Templates/{comp.GetTemplateName()}/{System.IO.Path.GetFileName(js)}");

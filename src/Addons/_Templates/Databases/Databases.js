@@ -1,4 +1,4 @@
-// Stand-in for the package's client script of the Databases edit component, which the module names
+// Client script of the Databases edit component, which the module names
 // (Alnonix_DBBackupRestore.DatabasesEditComponent): Select All / Deselect All check or clear every Backup box.
 var Alnonix_DBBackupRestore = window.Alnonix_DBBackupRestore || {};
 Alnonix_DBBackupRestore.DatabasesEditComponent = function (divId) {
