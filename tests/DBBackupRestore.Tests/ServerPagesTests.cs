@@ -91,6 +91,7 @@ public class ServerPagesTests {
     [Fact]
     public async Task AddServerChecksTheAccountOnPostThenBehindItTestsTheConnectionAppliesValidatesAndSaves() {
         HttpClient client = await Site.AdminClientAsync();
+        Assert.Contains("Unable to connect to https://ubackup.example", await Pages.GetAsync(client, typeof(AddServerModule)));
         (_, string html) = await Pages.PostAsync(client, Add, Pages.ServerForm("add1", "Postgres", 5432));
         Assert.Contains("Unable to connect to https://ubackup.example", html);
 

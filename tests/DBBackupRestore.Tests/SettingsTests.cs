@@ -47,16 +47,6 @@ namespace DBBackupRestore.Tests {
         }
 
         [Fact]
-        public async Task AddServerIsRefusedByTheAccountCheckUntilTheTestSuppliesAnAccount() {
-            HttpClient client = await Site.AdminClientAsync();
-            string page = await client.GetStringAsync(SiteFixture.ModuleUrl(typeof(AddServerModule)));
-            Assert.Contains("Unable to connect to https://ubackup.example", page);
-            await TestAccount.SetAsync(client, TestAccount.Make());
-            page = await client.GetStringAsync(SiteFixture.ModuleUrl(typeof(AddServerModule)));
-            Assert.Contains("name='Name'", page);
-        }
-
-        [Fact]
         public async Task StatusShowsVersionAndPlatform() {
             HttpClient client = await Site.AdminClientAsync();
             string page = await client.GetStringAsync(SiteFixture.ModuleUrl(typeof(StatusModule)));
