@@ -43,7 +43,6 @@ namespace YetaWF.Core.Components {
         public TimeOfDay() { }
         public TimeOfDay(int hours, int minutes, int seconds = 0) { Hours = hours; Minutes = minutes; Seconds = seconds; }
         public TimeSpan TimeSpan { get { return new TimeSpan(Hours, Minutes, Seconds); } }
-        public DateTime GetDateTime(DateTime date) { return date.Date.Add(TimeSpan); }
         public override string ToString() { return $"{Hours:00}:{Minutes:00}"; }
         public override bool Equals(object obj) { return obj is TimeOfDay t && t.TimeSpan == TimeSpan; }
         public override int GetHashCode() { return TimeSpan.GetHashCode(); }

@@ -73,9 +73,6 @@ namespace YetaWF.Modules.Identity.DataProvider {
         }
         public Task<UserDefinition> GetItemAsync(List<DataProviderFilterInfo> filters) { return DataProvider.GetOneRecordAsync(filters); }
         public Task<UserDefinition> GetItemAsync(int userId) { return DataProvider.GetAsync(userId); }
-        public Task<UserDefinition> GetItemByUserNameAsync(string userName) {
-            return GetItemAsync(DataProviderFilterInfo.Join(null, new DataProviderFilterInfo { Field = nameof(UserDefinition.UserName), Operator = "==", Value = userName }));
-        }
         public Task<bool> AddItemAsync(UserDefinition user) { return DataProvider.AddAsync(user); }
         public Task<UpdateStatusEnum> UpdateItemAsync(UserDefinition user) { return DataProvider.UpdateAsync(user.UserId, user.UserId, user); }
         public Task<bool> RemoveItemAsync(int userId) { return DataProvider.RemoveAsync(userId); }
@@ -190,12 +187,6 @@ namespace YetaWF.Modules.Identity.Controllers {
             await UserLoginAsync(user, false);
             string next = !string.IsNullOrWhiteSpace(model.ReturnUrl) && model.ReturnUrl.StartsWith("/") && !model.ReturnUrl.StartsWith("//") ? model.ReturnUrl : "/";
             return RedirectToUrl(next);
-        }
-
-        [AllowGet]
-        public async Task<ActionResult> Logoff() {
-            await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
-            return RedirectToUrl("/");
         }
     }
 }

@@ -66,12 +66,6 @@ namespace YetaWF.Core.Scheduler {
             _ = Task.Run(() => RunAsync(entry));
             return Task.CompletedTask;
         }
-        /// <summary>Runs the named item and waits for it to end.</summary>
-        public static Task RunItemNowAsync(string name) {
-            if (!Items.TryGetValue(name, out Entry entry))
-                throw new Error("Scheduler item {0} not found", name);
-            return RunAsync(entry);
-        }
 
         private static async Task RunAsync(Entry entry) {
             await entry.Running.WaitAsync();

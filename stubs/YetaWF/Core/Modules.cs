@@ -76,7 +76,6 @@ namespace YetaWF.Core.Modules {
         public const string Edit = "Edit";
         public const string EditApply = "EditApply";
         public const string Display = "Display";
-        public const string PropertyListEdit = "PropertyList_Edit";
     }
 
     /// <summary>A role level or role that may use a module.</summary>

@@ -18,7 +18,6 @@ namespace YetaWF.Core.Support {
     /// <summary>The site the manager works for (the stand-in serves one site).</summary>
     public class SiteDefinition {
         public int Identity { get; set; } = 1;
-        public string SiteDomain { get; set; } = "localhost";
         public string LoginUrl { get; set; } = "/User/Login";
     }
 
@@ -151,7 +150,6 @@ namespace YetaWF.Core.Support {
             string json = JsonSerializer.Serialize(s);
             return json.Substring(1, json.Length - 2).Replace("'", "\\'");
         }
-        public static string HtmlEncode(string s) { return WebUtility.HtmlEncode(s ?? ""); }
         public static string HtmlAttributeEncode(string s) { return WebUtility.HtmlEncode(s ?? ""); }
 
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions {
