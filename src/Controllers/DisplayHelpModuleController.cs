@@ -59,9 +59,7 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
                         // Only the total count is needed, so a single record is requested.
                         DataProviderGetRecords<ServerEntry> servers = await serverDP.GetItemsAsync(0, 1, null, null);
                         css = CssManager.CombineCss(css, (servers.Total == 0) ? "x_nodb" : "x_hasdb");
-                        // The FTP classes are computed from the database server provider, not from
-                        // ftpServerDP.
-                        DataProviderGetRecords<ServerEntry> ftpServers = await serverDP.GetItemsAsync(0, 1, null, null);
+                        DataProviderGetRecords<FTPServerEntry> ftpServers = await ftpServerDP.GetItemsAsync(0, 1, null, null);
                         css = CssManager.CombineCss(css, (ftpServers.Total == 0) ? "x_noftp" : "x_hasftp");
                         bool sql = await ConfigDataProvider.GetSQLSupportedAsync();
                         bool postgres = await ConfigDataProvider.GetPostgresSupportedAsync();
