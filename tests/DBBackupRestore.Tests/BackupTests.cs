@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Formats.Tar;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -35,23 +33,9 @@ namespace DBBackupRestore.Tests {
                 Directory.CreateDirectory(Path.Combine(Root, d));
         }
 
-        // A server process of the test's own on a free loopback port, stopped by its PID.
-        private sealed class Server : IDisposable {
-            public Process Proc; public int Port;
-            public static async Task<Server> StartAsync(string file, Func<int, string> args, string ip = "127.0.0.1") {
-                Server s = new Server { Port = SiteFixture.FreePort() };
-                s.Proc = Process.Start(new ProcessStartInfo(file, args(s.Port)) { UseShellExecute = false });
-                for (int i = 0; i < 100; i++) {
-                    try { using TcpClient c = new TcpClient(); await c.ConnectAsync(IPAddress.Parse(ip), s.Port); return s; } catch (SocketException) { await Task.Delay(100); }
-                }
-                s.Dispose();
-                throw new Exception($"{file} did not start");
-            }
-            public void Dispose() { try { Proc.Kill(); Proc.WaitForExit(); } catch (InvalidOperationException) { } }
-        }
         // on a loopback address of these tests' own: FTP hosts are unique, so other tests' hosts are left alone
         private const string FtpIp = "127.0.0.5";
-        private Task<Server> StartFtpAsync() => Server.StartAsync("/usr/bin/python3", p => $"-m pyftpdlib -i {FtpIp} -p {p} -w -d \"{Root}/ftp\" -u bkuser -P bkpass", FtpIp);
+        private Task<ServerProcess> StartFtpAsync() => ServerProcess.StartFtpAsync(Path.Combine(Root, "ftp"), FtpIp, "bkuser", "bkpass");
 
         // Records every log message; optionally acts on one.
         private sealed class LogCatcher : ILogging {
@@ -143,7 +127,7 @@ namespace DBBackupRestore.Tests {
             BackupAll.RunCommand("/usr/bin/psql", "postgresql://ubackup:ubackup@127.0.0.1:5432/postgres -q -c \"DROP DATABASE IF EXISTS dbbr_bk\" -c \"CREATE DATABASE dbbr_bk\"");
             BackupAll.RunCommand("/usr/bin/psql", "postgresql://ubackup:ubackup@127.0.0.1:5432/dbbr_bk -q -c \"CREATE TABLE marker(v text); INSERT INTO marker VALUES ('pg-marker-17')\"");
             await ConfigAsync(null);
-            using Server ftp = await StartFtpAsync();
+            using ServerProcess ftp = await StartFtpAsync();
             ServerEntry s = Entry("pg1", ServerEntry.ServerTypeEnum.Postgres, "dbbr_bk");
             s.FolderCompressFormat = Fmt.TarGzip;
             s.FTPEnabled = true; s.FTPServer = await FtpEntryAsync(ftp.Port); s.FTPFolder = "/pg/new"; s.FTPCompressFormat = Fmt.Zip;
@@ -163,7 +147,7 @@ namespace DBBackupRestore.Tests {
         public async Task MariaDbBacksUpPlainToFolderAndAsTarToFtpAndRemovesOnlyItsExpiredFiles() {
             BackupAll.RunCommand("/usr/bin/mysql", "-h127.0.0.1 -uubackup -pubackup -e \"DROP DATABASE IF EXISTS dbbr_bk; CREATE DATABASE dbbr_bk; CREATE TABLE dbbr_bk.marker(v varchar(40)); INSERT INTO dbbr_bk.marker VALUES ('my-marker-23')\"");
             await ConfigAsync(null);
-            using Server ftp = await StartFtpAsync();
+            using ServerProcess ftp = await StartFtpAsync();
             ServerEntry s = Entry("my1", ServerEntry.ServerTypeEnum.MySql, "dbbr_bk");
             s.FolderCompressFormat = Fmt.None; s.FolderRetention = 5;
             s.FTPEnabled = true; s.FTPServer = await FtpEntryAsync(ftp.Port); s.FTPCompressFormat = Fmt.Tar; s.FTPRetention = 5;
@@ -195,8 +179,8 @@ namespace DBBackupRestore.Tests {
         [Fact]
         public async Task SqlServerBacksUpThroughTheSharedTempFolderToFolderAsZipAndToFtpAsTarGz() {
             File.WriteAllText(Path.Combine(Root, "sqldata/shop/data.mdf"), "sql-marker-31");
-            using Server sql = await Server.StartAsync("dotnet", p => $"\"{Path.Combine(AppContext.BaseDirectory, "SqlServer.dll")}\" {p} \"{Root}/sqldata\" sa Sa#Pass1");
-            using Server ftp = await StartFtpAsync();
+            using ServerProcess sql = await ServerProcess.StartSqlAsync(Path.Combine(Root, "sqldata"), "sa", "Sa#Pass1");
+            using ServerProcess ftp = await StartFtpAsync();
             await ConfigAsync(c => c.SQLTempFolder = Path.Combine(Root, "sqltemp"));
             ServerEntry s = Entry("sql1", ServerEntry.ServerTypeEnum.Sql, "shop");
             s.SQLPort = sql.Port; s.FolderCompressFormat = Fmt.Zip;
@@ -214,7 +198,7 @@ namespace DBBackupRestore.Tests {
 
         [Fact]
         public async Task UnreachableServerBadArgumentsAndUnknownDatabaseAreReportedInTheResult() {
-            using Server sql = await Server.StartAsync("dotnet", p => $"\"{Path.Combine(AppContext.BaseDirectory, "SqlServer.dll")}\" {p} \"{Root}/sqldata\" sa Sa#Pass1");
+            using ServerProcess sql = await ServerProcess.StartSqlAsync(Path.Combine(Root, "sqldata"), "sa", "Sa#Pass1");
             await ConfigAsync(c => { c.SQLTempFolder = Path.Combine(Root, "sqltemp"); c.PostgresPgDumpArguments += " {Schema}"; });
             ServerEntry pg = Entry("pgbad", ServerEntry.ServerTypeEnum.Postgres, "postgres");
             ServerEntry my = Entry("mydown", ServerEntry.ServerTypeEnum.MySql, "mysql");

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -41,15 +40,11 @@ public class FTPServerPagesTests {
         Assert.Contains("<option value='Signon' selected>", html);
 
         int port = SiteFixture.FreePort();
-        using Process ftp = Pages.StartFtp(Path.Combine(Site.DataFolder, "ftp-add"), "127.0.0.3", port);
-        try {
-            (_, html) = await Pages.PostAsync(client, "AddFTPServerModule/AddFTPServer_Partial", Form(0, "ftp://127.0.0.3", port));
-            Assert.Contains("New FTP server saved", html);
-            Assert.Contains($"<span class='yt_string'>ftp://127.0.0.3</span></td><td class='t_authentication'><span>Signon</span></td><td class='t_port'><span class='yt_intvalue'>{port}</span>",
-                await Pages.GetAsync(client, typeof(BrowseFTPServersModule)));
-        } finally {
-            ftp.Kill();
-        }
+        using ServerProcess ftp = await ServerProcess.StartFtpAsync(Path.Combine(Site.DataFolder, "ftp-add"), "127.0.0.3", "ftpuser", "ftppass", port);
+        (_, html) = await Pages.PostAsync(client, "AddFTPServerModule/AddFTPServer_Partial", Form(0, "ftp://127.0.0.3", port));
+        Assert.Contains("New FTP server saved", html);
+        Assert.Contains($"<span class='yt_string'>ftp://127.0.0.3</span></td><td class='t_authentication'><span>Signon</span></td><td class='t_port'><span class='yt_intvalue'>{port}</span>",
+            await Pages.GetAsync(client, typeof(BrowseFTPServersModule)));
     }
 
     [Fact]
@@ -71,21 +66,17 @@ public class FTPServerPagesTests {
         Assert.DoesNotContain("field is required", html);
         Assert.Contains($"Can't connect to FTP server {host} - Connection refused", html);
 
-        using Process ftp = Pages.StartFtp(Path.Combine(Site.DataFolder, "ftp-edit"), "127.0.0.2", port);
-        try {
-            (_, html) = await Pages.PostAsync(client, Edit, Form(second.Id, host, port, password: "wrong"));
-            Assert.Contains($"Can't connect to FTP server {host}", html);
-            (_, html) = await Pages.PostAsync(client, Edit, Form(second.Id, host, port));
-            Assert.Contains("FTP server saved", html);
-            FTPServerEntry saved = await GetAsync(second.Id);
-            Assert.Equal((host, port), (saved.Host, saved.Port));
+        using ServerProcess ftp = await ServerProcess.StartFtpAsync(Path.Combine(Site.DataFolder, "ftp-edit"), "127.0.0.2", "ftpuser", "ftppass", port);
+        (_, html) = await Pages.PostAsync(client, Edit, Form(second.Id, host, port, password: "wrong"));
+        Assert.Contains($"Can't connect to FTP server {host}", html);
+        (_, html) = await Pages.PostAsync(client, Edit, Form(second.Id, host, port));
+        Assert.Contains("FTP server saved", html);
+        FTPServerEntry saved = await GetAsync(second.Id);
+        Assert.Equal((host, port), (saved.Host, saved.Port));
 
-            (_, html) = await Pages.PostAsync(client, Edit, Form(first.Id, host, port));
-            Assert.Contains($"FTP server {host} already exists", html);
-            Assert.Equal(first.Host, (await GetAsync(first.Id)).Host);
-        } finally {
-            ftp.Kill();
-        }
+        (_, html) = await Pages.PostAsync(client, Edit, Form(first.Id, host, port));
+        Assert.Contains($"FTP server {host} already exists", html);
+        Assert.Equal(first.Host, (await GetAsync(first.Id)).Host);
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -28,20 +27,16 @@ namespace DBBackupRestore.Tests {
         public string Temp { get { return Path.Combine(Folder, "temp"); } }
         public int Port { get; private set; }
         public const string User = "sa", Password = "Restore#1";
-        private Process Server;
+        private ServerProcess Server;
 
         public async Task InitializeAsync() {
             Directory.CreateDirectory(Data);
             Directory.CreateDirectory(Temp);
-            Port = SiteFixture.FreePort();
-            string bin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory); // tests/DBBackupRestore.Tests/bin/{config}/net10.0
-            string dll = Path.GetFullPath(Path.Combine(bin, "../../../../../stubs/SqlServer/bin", Path.GetFileName(Path.GetDirectoryName(bin)), "net10.0/SqlServer.dll"));
-            Server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, Port.ToString(), Data, User, Password }, RedirectStandardOutput = true });
-            Assert.StartsWith("listening", await Server.StandardOutput.ReadLineAsync());
+            Server = await ServerProcess.StartSqlAsync(Data, User, Password);
+            Port = Server.Port;
         }
         public Task DisposeAsync() {
-            Server.Kill();
-            Server.WaitForExit();
+            Server.Dispose();
             try { Directory.Delete(Folder, true); } catch (Exception) { }
             return Task.CompletedTask;
         }

@@ -1,10 +1,8 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Alnonix.Modules.DBBackupRestore.DataProvider;
 using Alnonix.Modules.DBBackupRestore.Modules;
@@ -26,21 +24,6 @@ public static class Pages {
         using MySql.Data.MySqlClient.MySqlConnection m = new MySql.Data.MySqlClient.MySqlConnection("Server=127.0.0.1;Uid=ubackup;Pwd=ubackup");
         m.Open();
         new MySql.Data.MySqlClient.MySqlCommand($"CREATE DATABASE IF NOT EXISTS {Db}; CREATE DATABASE IF NOT EXISTS {Db}2", m).ExecuteNonQuery();
-    }
-
-    /// <summary>Starts a server process of the test's own and waits for its port.</summary>
-    public static Process Start(string file, string args, int port, string ip = "127.0.0.1") {
-        Process p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true });
-        for (int i = 0; i < 100; i++) {
-            try { using TcpClient t = new TcpClient(ip, port); return p; } catch (SocketException) { System.Threading.Thread.Sleep(100); }
-        }
-        p.Kill();
-        throw new InvalidOperationException($"{file} did not start");
-    }
-    /// <summary>Debian's pyftpdlib on a loopback address of the test's own (its host kept apart from other tests' entries).</summary>
-    public static Process StartFtp(string dir, string ip, int port) {
-        Directory.CreateDirectory(dir);
-        return Start("/usr/bin/python3", $"-m pyftpdlib -i {ip} -p {port} -w -d {dir} -u ftpuser -P ftppass", port, ip);
     }
 
     public static async Task<HttpClient> BehindCheckAsync(SiteFixture site) {
@@ -229,16 +212,12 @@ public class ServerPagesTests {
         Directory.CreateDirectory(Path.Combine(data, "Sales"));
         Directory.CreateDirectory(Path.Combine(data, "Payroll"));
         await Pages.AddFtpAsync(new FTPServerEntry { Host = "ftp://dropdown.example" });
-        int port = SiteFixture.FreePort();
-        using Process sql = Pages.Start("dotnet", $"{Path.Combine(AppContext.BaseDirectory, "SqlServer.dll")} {port} {data} sa Passw0rd!", port);
-        try {
-            (_, string html) = await Pages.PostAsync(client, Add, "__returnUrl", "/", "Name", "sql1", "ServerType", "Sql", "SQLServer", "127.0.0.1",
-                "SQLPort", port.ToString(), "SQLUserName", "sa", "SQLPassword", "Passw0rd!", "FTPFolder", "/", "__apply", "Apply");
-            foreach (string part in new[] { "name='SQLDatabases' value='Sales' />", "name='SQLDatabases' value='Payroll' />", "<option value='0' selected>(select)</option>" })
-                Assert.Contains(part, html);
-            Assert.Matches("<option value='\\d+'>ftp://dropdown.example</option>", html);
-        } finally {
-            sql.Kill();
-        }
+        using ServerProcess sql = await ServerProcess.StartSqlAsync(data, "sa", "Passw0rd!");
+        int port = sql.Port;
+        (_, string html) = await Pages.PostAsync(client, Add, "__returnUrl", "/", "Name", "sql1", "ServerType", "Sql", "SQLServer", "127.0.0.1",
+            "SQLPort", port.ToString(), "SQLUserName", "sa", "SQLPassword", "Passw0rd!", "FTPFolder", "/", "__apply", "Apply");
+        foreach (string part in new[] { "name='SQLDatabases' value='Sales' />", "name='SQLDatabases' value='Payroll' />", "<option value='0' selected>(select)</option>" })
+            Assert.Contains(part, html);
+        Assert.Matches("<option value='\\d+'>ftp://dropdown.example</option>", html);
     }
 }

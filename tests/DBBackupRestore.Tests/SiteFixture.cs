@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -95,6 +96,34 @@ namespace DBBackupRestore.Tests {
             Match m = Regex.Match(html, $"name='{Regex.Escape(name)}'[^>]*value='([^']*)'");
             return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
         }
+    }
+
+    /// <summary>A server process of the test's own on a loopback port (a free one unless given), stopped by its PID when disposed.</summary>
+    public sealed class ServerProcess : IDisposable {
+        public Process Proc { get; private set; }
+        public int Port { get; private set; }
+
+        public static async Task<ServerProcess> StartAsync(string file, Func<int, string> args, string ip = "127.0.0.1", int port = 0) {
+            ServerProcess s = new ServerProcess { Port = port != 0 ? port : SiteFixture.FreePort() };
+            s.Proc = Process.Start(new ProcessStartInfo(file, args(s.Port)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            s.Proc.BeginOutputReadLine();
+            s.Proc.BeginErrorReadLine();
+            for (int i = 0; i < 100; i++) {
+                try { using TcpClient c = new TcpClient(); await c.ConnectAsync(IPAddress.Parse(ip), s.Port); return s; } catch (SocketException) { await Task.Delay(100); }
+            }
+            s.Dispose();
+            throw new Exception($"{file} did not start");
+        }
+        /// <summary>Debian's pyftpdlib serving the folder.</summary>
+        public static Task<ServerProcess> StartFtpAsync(string dir, string ip, string user, string password, int port = 0) {
+            Directory.CreateDirectory(dir);
+            return StartAsync("/usr/bin/python3", p => $"-m pyftpdlib -i {ip} -p {p} -w -d \"{dir}\" -u {user} -P {password}", ip, port);
+        }
+        /// <summary>The SQL Server stand-in; each sub-folder of the data folder is a database.</summary>
+        public static Task<ServerProcess> StartSqlAsync(string dataFolder, string user, string password) {
+            return StartAsync("dotnet", p => $"\"{Path.Combine(AppContext.BaseDirectory, "SqlServer.dll")}\" {p} \"{dataFolder}\" {user} {password}");
+        }
+        public void Dispose() { try { Proc.Kill(); Proc.WaitForExit(); } catch (InvalidOperationException) { } }
     }
 
     [CollectionDefinition("Site")]
