@@ -67,6 +67,7 @@ namespace DBBackupRestore.Tests {
                 await ChangeConfigAsync(c => c.AuthKey = "KEY-8");
                 page = await client.GetStringAsync(SiteFixture.ModuleUrl(typeof(DisplayAnnouncementsModule)));
                 Assert.DoesNotContain("t_announcement", page);
+                Assert.Contains("<nav class='t_nav'>", page);
             } finally {
                 await RestoreConfigAsync(old);
             }

@@ -81,10 +81,14 @@ public class ServerPagesTests {
         await TestAccount.SetAsync(client, TestAccount.Make());
         html = await Pages.GetAsync(client, typeof(AddServerModule));
         Assert.Equal(("1433", "14", "/"), (SiteFixture.InputValue(html, "SQLPort"), SiteFixture.InputValue(html, "FolderRetention"), SiteFixture.InputValue(html, "FTPFolder")));
-        Assert.DoesNotContain("name='PostgresServer'", html);
+        Assert.Matches("t_postgresport' data-processif='[^']*' style='display:none'>", html);
+        // the hidden PostgreSQL port posts back as the page holds it when the type changes
+        (_, html) = await Pages.PostAsync(client, Add, "__returnUrl", "/", "Name", "add1", "ServerType", "Postgres", "PostgresPort", SiteFixture.InputValue(html, "PostgresPort"));
+        Assert.Equal("5432", SiteFixture.InputValue(html, "PostgresPort"));
+        Assert.Matches("t_postgresport' data-processif='[^']*'>", html);
 
         (_, html) = await Pages.PostAsync(client, Add, Pages.ServerForm("add1", "Postgres", SiteFixture.FreePort()));
-        Assert.Matches("t_postgresserver'>[^\\n]*field-validation-error'>The PostgreSQL database server cannot be accessed", html);
+        Assert.Matches("t_postgresserver'[^>]*>[^\\n]*field-validation-error'>The PostgreSQL database server cannot be accessed", html);
 
         (_, html) = await Pages.PostAsync(client, Add, Pages.ServerForm("add1", "Postgres", 5432, "__apply", "Apply"));
         Assert.Contains($"name='PostgresDatabases' value='{Pages.Db}' />", html);
@@ -122,7 +126,7 @@ public class ServerPagesTests {
         Assert.Contains("(n/a)", html);
 
         (_, html) = await Pages.PostAsync(client, Edit, Pages.ServerForm("edit1", "MySQL", closed, "OriginalName", "edit1"));
-        Assert.Matches("t_mysqlserver'>[^\\n]*field-validation-error'>The MySQL database server cannot be accessed", html);
+        Assert.Matches("t_mysqlserver'[^>]*>[^\\n]*field-validation-error'>The MySQL database server cannot be accessed", html);
 
         (_, html) = await Pages.PostAsync(client, Edit, Pages.ServerForm("edit1", "MySQL", 3306, "OriginalName", "edit1", "__apply", "Apply"));
         Assert.Contains($"name='MySQLDatabases' value='{Pages.Db}2' />", html);

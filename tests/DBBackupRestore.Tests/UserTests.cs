@@ -126,7 +126,7 @@ namespace DBBackupRestore.Tests {
             try {
                 HttpResponseMessage resp = await admin.GetAsync(redirect);
                 Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
-                Assert.Equal("", await resp.Content.ReadAsStringAsync());
+                Assert.Contains("<nav class='t_nav'>", await resp.Content.ReadAsStringAsync());
             } finally {
                 config["ModuleSettings:RedirectUserModule:UserUrl"] = userUrl;
             }

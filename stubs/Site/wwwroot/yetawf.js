@@ -1,6 +1,7 @@
 // Stand-in for the host's client script, loaded by every page: the $YetaWF calls found in the module's answers
-// (alert, confirm, reloadPage), and the upload control (FileUpload1), which sends the chosen file (with the form's
-// fields when data-serializeform is set) to its SaveURL and runs the script of the answer.
+// (alert, confirm, reloadPage), the upload control (FileUpload1), which sends the chosen file (with the form's
+// fields when data-serializeform is set) to its SaveURL and runs the script of the answer, and the form rows that
+// ProcessIf turns off, which are shown or hidden as soon as a field they depend on changes.
 var $YetaWF = {
     alert: function (message, title) { window.alert(title ? title + "\n\n" + message : message); },
     confirm: function (message, title, onOk) { window.alert(message); if (onOk) onOk(); },
@@ -26,4 +27,20 @@ document.addEventListener("click", function (ev) {
         })
         .then(function (answer) { if (answer.Result) new Function(answer.Result)(); })
         .catch(function (e) { window.alert(e.message); });
+});
+
+// data-processif: [field, value] pairs that must match, [field] for a field that must be supplied
+document.addEventListener("change", function (ev) {
+    var form = ev.target.form;
+    if (!form) return;
+    form.querySelectorAll("[data-processif]").forEach(function (row) {
+        var shown = true;
+        JSON.parse(row.dataset.processif).forEach(function (condition) {
+            var field = form.querySelector("[name='" + condition[0] + "']");
+            if (!field) return;
+            var value = field.type === "checkbox" ? String(field.checked) : field.value.trim();
+            if (condition.length === 1 ? value === "" : value.toLowerCase() !== String(condition[1]).toLowerCase()) shown = false;
+        });
+        row.style.display = shown ? "" : "none";
+    });
 });

@@ -119,11 +119,13 @@ namespace YetaWF.Core.Components {
         }
         /// <summary>Whether the property is shown for this container.</summary>
         public bool IsShown(object container) {
-            if (!IsProcessed(container)) return false;
+            return IsProcessed(container) && !IsSuppressed(container);
+        }
+        /// <summary>Whether the property is left out of the page (SuppressIf, SuppressEmpty), whatever its ProcessIf conditions.</summary>
+        public bool IsSuppressed(object container) {
             foreach (SuppressIfAttribute s in PropInfo.GetCustomAttributes<SuppressIfAttribute>())
-                if (s.Suppressed(container)) return false;
-            if (SuppressEmpty && ConditionSupport.IsEmpty(PropInfo.GetValue(container))) return false;
-            return true;
+                if (s.Suppressed(container)) return true;
+            return SuppressEmpty && ConditionSupport.IsEmpty(PropInfo.GetValue(container));
         }
     }
 

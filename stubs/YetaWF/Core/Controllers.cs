@@ -103,6 +103,9 @@ namespace YetaWF.Core.Controllers {
                     ? new ContentResult { StatusCode = HttpMethods.IsGet(Request.Method) ? 200 : 400, ContentType = "text/html", Content = await PageRenderer.PageAsync(module, $"<div class='yt_error alert alert-danger'>{WebUtility.HtmlEncode(exc.Message)}</div>") }
                     : new ContentResult { StatusCode = 400, ContentType = "text/plain", Content = exc.Message };
             }
+            // a module that answers a page with nothing leaves the page without its part
+            if (executed.Result is EmptyResult && HttpMethods.IsGet(Request.Method) && HttpContext.Items[PageRenderer.ModuleKey] != null)
+                executed.Result = new ContentResult { ContentType = "text/html; charset=utf-8", Content = await PageRenderer.PageAsync(null, "") };
         }
 
         /// <summary>Trims [Trim] strings, stores uploaded images and drops the validation of properties that aren't processed.</summary>
@@ -332,6 +335,17 @@ namespace YetaWF.Core.Views.Shared {
             return sb.ToString();
         }
 
+        /// <summary>A row's ProcessIf conditions for the page script: [field, value] pairs that must match, [field] for a field that must be supplied.</summary>
+        private static string ProcessIfData(PropertyInfo pi) {
+            List<string[]> conditions = new List<string[]>();
+            foreach (ProcessIfAttribute p in pi.GetCustomAttributes<ProcessIfAttribute>())
+                for (int i = 0; i + 1 < p.Pairs.Length; i += 2)
+                    conditions.Add(new[] { ComponentRegistry.FieldNameFor((string)p.Pairs[i]), p.Pairs[i + 1]?.ToString() });
+            foreach (ProcessIfSuppliedAttribute p in pi.GetCustomAttributes<ProcessIfSuppliedAttribute>())
+                conditions.Add(new[] { ComponentRegistry.FieldNameFor(p.Name) });
+            return conditions.Count == 0 ? "" : $" data-processif='{HE(JsonSerializer.Serialize(conditions))}'";
+        }
+
         /// <summary>The model's properties by UIHint, with caption, category, texts, help link and validation messages.</summary>
         public static async Task<string> PropertyListAsync(object model, bool edit, ModelStateDictionary modelState) {
             StringBuilder sb = new StringBuilder();
@@ -341,10 +355,11 @@ namespace YetaWF.Core.Views.Shared {
                 StringBuilder part = new StringBuilder();
                 foreach (PropertyInfo pi in group) {
                     PropertyData pd = new PropertyData(pi);
-                    if (!pd.IsShown(model)) continue;
+                    // in a form, a field that ProcessIf turns off is written hidden, so its value posts back; the page script shows it when its conditions hold
+                    if (edit ? pd.IsSuppressed(model) : !pd.IsShown(model)) continue;
                     string html = await ComponentRegistry.RenderPropertyAsync(model, pi.Name, edit);
                     if (pd.UIHint == "Hidden") { hidden.Append(html); continue; }
-                    part.Append($"<div class='t_row t_{pi.Name.ToLower()}'>");
+                    part.Append($"<div class='t_row t_{pi.Name.ToLower()}'{ProcessIfData(pi)}{(pd.IsProcessed(model) ? "" : " style='display:none'")}>");
                     if (!string.IsNullOrEmpty(pd.TextAbove)) part.Append($"<div class='t_textabove'>{HE(pd.TextAbove)}</div>");
                     part.Append($"<label class='t_caption' title='{HE(pd.Description)}'>{HE(pd.Caption ?? pi.Name)}</label>");
                     if (!string.IsNullOrEmpty(pd.HelpLink)) part.Append($" <a class='t_helplink' href='{HE(pd.HelpLink)}' target='_blank'>?</a>");

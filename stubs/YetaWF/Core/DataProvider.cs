@@ -330,6 +330,7 @@ namespace YetaWF.DataProvider {
         }
 
         public async Task<OBJTYPE> GetAsync(KEYTYPE key) {
+            if (key == null) return default; // no record has a null key
             using (await LockAsync())
                 return Read(FileFor(key));
         }
