@@ -152,8 +152,7 @@ namespace YetaWF.Modules.ComponentsHTML.Components {
                 case "FileUpload1": {
                     FileUpload1 u = value as FileUpload1;
                     if (u == null) return "";
-                    // the site's client script sends the file to SaveURL and runs the script of the answer (without it, the form posts there)
-                    YetaWFManager.Manager.ScriptManager.AddFile("/yetawf.js");
+                    // the page's script (yetawf.js) sends the file to SaveURL and runs the script of the answer (without it, the form posts there)
                     return $"<div class='yt_fileupload1' data-saveurl='{HE(u.SaveURL)}' data-removeurl='{HE(u.RemoveURL)}'{(u.SerializeForm ? " data-serializeform='true'" : "")}><input type='file' name='__filename' />"
                         + $"<input type='submit' formaction='{HE(u.SaveURL)}' formenctype='multipart/form-data' value='{HE(u.SelectButtonText ?? "Upload")}' /> <span>{HE(u.DropFilesText)}</span></div>";
                 }

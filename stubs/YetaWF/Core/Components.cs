@@ -117,10 +117,6 @@ namespace YetaWF.Core.Components {
                 if (!p.Processed(container)) return false;
             return true;
         }
-        /// <summary>Whether the property is shown for this container.</summary>
-        public bool IsShown(object container) {
-            return IsProcessed(container) && !IsSuppressed(container);
-        }
         /// <summary>Whether the property is left out of the page (SuppressIf, SuppressEmpty), whatever its ProcessIf conditions.</summary>
         public bool IsSuppressed(object container) {
             foreach (SuppressIfAttribute s in PropInfo.GetCustomAttributes<SuppressIfAttribute>())
@@ -230,14 +226,10 @@ namespace YetaWF.Core.Components {
             }
             YetaWFComponentBase comp = (YetaWFComponentBase)Activator.CreateInstance(compType);
             // the package's client scripts (Addons/*.js) and those of the template (Addons/_Templates/{template}/*.js), loaded by the page
-            string addons = System.IO.Path.Combine(AppContext.BaseDirectory, "Addons");
-            if (YetaWFManager.HaveManager && System.IO.Directory.Exists(addons))
-                foreach (string js in System.IO.Directory.GetFiles(addons, "*.js").Order())
-                    YetaWFManager.Manager.ScriptManager.AddFile($"/Addons/{comp.GetPackage().AreaName}/{System.IO.Path.GetFileName(js)}");
-            string scripts = System.IO.Path.Combine(addons, "_Templates", comp.GetTemplateName());
-            if (YetaWFManager.HaveManager && System.IO.Directory.Exists(scripts))
-                foreach (string js in System.IO.Directory.GetFiles(scripts, "*.js").Order())
-                    YetaWFManager.Manager.ScriptManager.AddFile($"/Addons/{comp.GetPackage().AreaName}/_Templates/{comp.GetTemplateName()}/{System.IO.Path.GetFileName(js)}");
+            if (YetaWFManager.HaveManager) {
+                YetaWFManager.Manager.ScriptManager.AddPackageScripts(comp.GetPackage().AreaName);
+                YetaWFManager.Manager.ScriptManager.AddPackageScripts(comp.GetPackage().AreaName, "_Templates/" + comp.GetTemplateName());
+            }
             comp.PropData = pi != null ? new PropertyData(pi) : null;
             comp.PropertyName = pi?.Name;
             comp.FieldName = fieldName;

@@ -251,7 +251,7 @@ namespace YetaWF.Core.Views.Shared {
         /// <summary>The skin's logo URL, shown on each page when set (set by the site).</summary>
         public static Func<Task<string>> LogoUrlAsync { get; set; }
 
-        private static string HE(string s) { return WebUtility.HtmlEncode(s ?? ""); }
+        private static string HE(string s) { return YetaWFComponentBase.HE(s); }
 
         public static async Task<string> PageAsync(ModuleDefinition module, string moduleHtml) {
             StringBuilder sb = new StringBuilder();
@@ -294,10 +294,8 @@ namespace YetaWF.Core.Views.Shared {
         public static async Task<string> RenderViewAsync(ModuleDefinition module, string viewName, object model, ModelStateDictionary modelState, HttpContext context, string actionName) {
             // the package's client script of the module (Addons/_Modules/{module name without "Module"}/*.js), loaded by the page
             string moduleName = module.GetType().Name.EndsWith("Module") ? module.GetType().Name[..^"Module".Length] : module.GetType().Name;
-            string scripts = System.IO.Path.Combine(AppContext.BaseDirectory, "Addons", "_Modules", moduleName);
-            if (YetaWFManager.HaveManager && System.IO.Directory.Exists(scripts))
-                foreach (string js in System.IO.Directory.GetFiles(scripts, "*.js").Order())
-                    YetaWFManager.Manager.ScriptManager.AddFile($"/Addons/{Packages.Package.GetPackageFromType(module.GetType()).AreaName}/_Modules/{moduleName}/{System.IO.Path.GetFileName(js)}");
+            if (YetaWFManager.HaveManager)
+                YetaWFManager.Manager.ScriptManager.AddPackageScripts(Packages.Package.GetPackageFromType(module.GetType()).AreaName, "_Modules/" + moduleName);
             // a view class of this name
             Type viewType = module.GetType().Assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && typeof(YetaWFView).IsAssignableFrom(t)
                 && ((YetaWFView)Activator.CreateInstance(t)).GetViewName() == viewName);
@@ -356,10 +354,11 @@ namespace YetaWF.Core.Views.Shared {
                 foreach (PropertyInfo pi in group) {
                     PropertyData pd = new PropertyData(pi);
                     // in a form, a field that ProcessIf turns off is written hidden, so its value posts back; the page script shows it when its conditions hold
-                    if (edit ? pd.IsSuppressed(model) : !pd.IsShown(model)) continue;
+                    bool processed = pd.IsProcessed(model);
+                    if ((!edit && !processed) || pd.IsSuppressed(model)) continue;
                     string html = await ComponentRegistry.RenderPropertyAsync(model, pi.Name, edit);
                     if (pd.UIHint == "Hidden") { hidden.Append(html); continue; }
-                    part.Append($"<div class='t_row t_{pi.Name.ToLower()}'{ProcessIfData(pi)}{(pd.IsProcessed(model) ? "" : " style='display:none'")}>");
+                    part.Append($"<div class='t_row t_{pi.Name.ToLower()}'{ProcessIfData(pi)}{(processed ? "" : " style='display:none'")}>");
                     if (!string.IsNullOrEmpty(pd.TextAbove)) part.Append($"<div class='t_textabove'>{HE(pd.TextAbove)}</div>");
                     part.Append($"<label class='t_caption' title='{HE(pd.Description)}'>{HE(pd.Caption ?? pi.Name)}</label>");
                     if (!string.IsNullOrEmpty(pd.HelpLink)) part.Append($" <a class='t_helplink' href='{HE(pd.HelpLink)}' target='_blank'>?</a>");

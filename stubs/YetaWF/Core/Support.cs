@@ -28,6 +28,13 @@ namespace YetaWF.Core.Support {
         public void AddLast(string script) { Last.Add(script); }
         /// <summary>A script file the page loads (once) before the queued statements.</summary>
         public void AddFile(string url) { if (!Files.Contains(url)) Files.Add(url); }
+        /// <summary>The package's client scripts in Addons/{folder} (by name), served at /Addons/{area}/{folder}.</summary>
+        public void AddPackageScripts(string areaName, string folder = "") {
+            string dir = Path.Combine(AppContext.BaseDirectory, "Addons", folder);
+            if (!Directory.Exists(dir)) return;
+            foreach (string js in Directory.GetFiles(dir, "*.js").Order())
+                AddFile($"/Addons/{areaName}/{(folder == "" ? "" : folder + "/")}{Path.GetFileName(js)}");
+        }
         public string Render() {
             return string.Concat(Files.Select(f => $"<script src='{WebUtility.HtmlEncode(f)}'></script>\n"))
                 + (Last.Count == 0 ? "" : "<script>\n" + string.Join("\n", Last) + "\n</script>");
