@@ -295,13 +295,13 @@ namespace Alnonix.Modules.DBBackupRestore.Backup {
                     await ftpClient.DisconnectAsync();
                 }
             }
-
+            ftpClient?.Dispose();
         }
 
         /// <summary>
         /// Runs a process and returns its stdout followed by its stderr with trailing line breaks
-        /// trimmed. A nonzero exit code throws with the output included. Stdout is read to the end
-        /// before stderr.
+        /// trimmed. A nonzero exit code throws with the output included. Stderr is read while
+        /// stdout is read to the end.
         /// </summary>
         public static string? RunCommand(string cmd, string args) {
             Process proc = new Process();
@@ -315,8 +315,10 @@ namespace Alnonix.Modules.DBBackupRestore.Backup {
            
             string? data = null;
             if (proc.Start()) {
+                // Standard error is read alongside, so a child filling that pipe can't block.
+                Task<string> error = proc.StandardError.ReadToEndAsync();
                 data = proc.StandardOutput.ReadToEnd();
-                data += proc.StandardError.ReadToEnd();
+                data += error.Result;
                 proc.WaitForExit();
             } else {
                 throw new InternalError($"Failed to start {cmd} - {data}");

@@ -27,10 +27,10 @@ namespace Alnonix.Modules.DBBackupRestore.Components {
         public async Task<List<SelectionItem<int>>> GetSelectionListIntAsync(bool showSelect) {
             using (DataProvider.FTPServerEntryDataProvider ftpServerDP = new DataProvider.FTPServerEntryDataProvider()) {
 
-                // Page and count of 0 load every FTP server entry. Rows are sorted by user name,
-                // though the host is what is displayed, so the list can look unsorted by text.
+                // Page and count of 0 load every FTP server entry. Rows are sorted by the host
+                // that is displayed.
                 List<SelectionItem<int>> items = (from DataProvider.FTPServerEntry entry in (await ftpServerDP.GetItemsAsync(0, 0, null, null)).Data
-                                                  orderby entry.UserName ascending
+                                                  orderby entry.Host ascending
                                                   select new SelectionItem<int>() {
                                                       Text = entry.Host,
                                                       Tooltip = null,

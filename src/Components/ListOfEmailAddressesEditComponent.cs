@@ -164,7 +164,7 @@ namespace Alnonix.Modules.DBBackupRestore.Components {
                             MenuText = __ResStr("resendText", "Resend Opt-In Email"),
                             Tooltip = __ResStr("resendTooltip", "Resend the initial welcome and opt-in message to email address {0}", entry.Email),
                             Legend = __ResStr("resendLegend", "Resend the initial welcome and opt-in message to email address {0}", entry.Email),
-                            Style = ModuleAction.ActionStyleEnum.Login,
+                            Style = ModuleAction.ActionStyleEnum.Post,
                             Category = ModuleAction.ActionCategoryEnum.Modify,
                             Mode = ModuleAction.ActionModeEnum.Any,
                             Location = ModuleAction.ActionLocationEnum.ListLinks,

@@ -82,6 +82,7 @@ namespace Alnonix.Modules.DBBackupRestore.Components {
 
             RestoreFileUI ui = new RestoreFileUI {
                 RestoreFile = model,
+                FileName = model,
                 AllFiles = await GetGridAllFilesModelAsync(header),
             };
             // The grid id is overridden so the client gets the same id through GridAllId.

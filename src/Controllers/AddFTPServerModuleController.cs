@@ -46,10 +46,9 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
                 // Re-checked so that no entry is saved after the connection test failed.
                 if (!ModelState.IsValid)
                     return PartialView(model);
-                // A false result means the entry already exists; the error names the host although
-                // it is keyed to "Name".
+                // A false result means the entry already exists; the error is shown on the host.
                 if (!await ftpServerDP.AddItemAsync(model.GetData())) {
-                    ModelState.AddModelError("Name", this.__ResStr("alreadyExists", "An FTP server named \"{0}\" already exists", model.Host));
+                    ModelState.AddModelError(nameof(model.Host), this.__ResStr("alreadyExists", "An FTP server named \"{0}\" already exists", model.Host));
                     return PartialView(model);
                 }
                 return FormProcessed(model, this.__ResStr("okSaved", "New FTP server saved"));

@@ -120,10 +120,9 @@ public class AddServerModuleController : ControllerImpl<Modules.AddServerModule>
             if (!model.EnableInterval && !model.EnableDailyBackups && model.WeeklyDay == null && model.MonthlyDay == null && !model.EnableRunDateTime) {
                 ModelState.AddModelError(nameof(model.EnableInterval), this.__ResStr("noSchedule", "No backup schedule has been selected - At least one backup schedule must be selected"));
             }
-            // This tests RunDateTime, not EnableRunDateTime, so a leftover value with the flag off
-            // is still rejected when it is in the past. The comparison is against UtcNow, so the
+            // Only an enabled one time backup is checked. The comparison is against UtcNow, so the
             // posted value is expected in UTC.
-            if (model.RunDateTime != null) {
+            if (model.EnableRunDateTime && model.RunDateTime != null) {
                 if (model.RunDateTime.Value < DateTime.UtcNow) {
                     ModelState.AddModelError(nameof(model.RunDateTime), this.__ResStr("badRunTime", "The date/time for the one time backup is in the past"));
                 }
@@ -332,10 +331,10 @@ public class AddServerModuleController : ControllerImpl<Modules.AddServerModule>
         public int FTPServer { get; set; }
 
         /// <summary>
-        /// This field is Required even when FTP is disabled, unlike the folder fields, which are
-        /// only RequiredIf FolderEnabled.
+        /// Like the folder fields, which are only RequiredIf FolderEnabled, this field is only
+        /// required when FTP is enabled.
         /// </summary>
-        [Category("FTP Backup"), Caption("Remote Folder"), Description("Defines the name of the remote folder - Must begin with / - If the remote folder doesn't exist, it is created when the next backup takes place"), UIHint("Text40"), StringLength(80), FTPFolderValidation, Required, Trim]
+        [Category("FTP Backup"), Caption("Remote Folder"), Description("Defines the name of the remote folder - Must begin with / - If the remote folder doesn't exist, it is created when the next backup takes place"), UIHint("Text40"), StringLength(80), FTPFolderValidation, RequiredIf(nameof(FTPEnabled), true), Trim]
         public string? FTPFolder { get; set; }
 
         [Category("FTP Backup"), Caption("Retention Days"), Description("Defines how many days a backup is saved - After the specified number of days, expired backups are removed - Set to 0 to keep all backups indefinitely"), UIHint("IntValue4"), Range(0, 9999)]
@@ -446,6 +445,10 @@ public class AddServerModuleController : ControllerImpl<Modules.AddServerModule>
         public ServerEntry GetData() {
             ServerEntry entry = new ServerEntry { };
             ObjectSupport.CopyData(this, entry);
+            // A schedule turned off keeps no values, since its values alone turn it on.
+            if (!EnableInterval) entry.Interval = null;
+            if (!EnableDailyBackups) entry.DailyTimeOfDay1 = entry.DailyTimeOfDay2 = entry.DailyTimeOfDay3 = entry.DailyTimeOfDay4 = null;
+            if (!EnableRunDateTime) entry.RunDateTime = null;
             switch (entry.ServerType) {
                 case ServerEntry.ServerTypeEnum.Sql:
                     entry.Databases = SQLDatabases;

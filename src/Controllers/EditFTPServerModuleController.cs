@@ -41,12 +41,12 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
                 // form was shown is reported on the form instead of being updated.
                 FTPServerEntry? data = await ftpDP.GetItemAsync(model.Id);
                 if (data == null) {
-                    ModelState.AddModelError("Name", this.__ResStr("alreadyDeletedId", "The FTP server with id {0} has been removed and can no longer be updated", model.Id));
+                    ModelState.AddModelError(nameof(model.Host), this.__ResStr("alreadyDeletedId", "The FTP server with id {0} has been removed and can no longer be updated", model.Id));
                     return PartialView(model);
                 }
 
-                // Copies the stored entry onto the posted model, skipping read-only members, so
-                // values the form does not post are restored before validation and saving.
+                // Copies only the stored entry's read-only members onto the posted model, so values
+                // the form does not post are restored before validation and saving.
                 ObjectSupport.CopyData(data, model, true);
 
                 if (!ModelState.IsValid)
@@ -73,12 +73,12 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
                     // so an unknown result never reports success.
                     default:
                     case UpdateStatusEnum.RecordDeleted:
-                    ModelState.AddModelError("Name", this.__ResStr("alreadyDeleted", "The FTP server {0} has been removed and can no longer be updated", model.Host));
+                    ModelState.AddModelError(nameof(model.Host), this.__ResStr("alreadyDeleted", "The FTP server {0} has been removed and can no longer be updated", model.Host));
                     return PartialView(model);
                     // The update can fail when another server entry already uses the same key or host.
                     case UpdateStatusEnum.DuplicateKey:
                     case UpdateStatusEnum.NewKeyExists:
-                    ModelState.AddModelError("Name", this.__ResStr("alreadyExists", "FTP server {0} already exists", model.Host));
+                    ModelState.AddModelError(nameof(model.Host), this.__ResStr("alreadyExists", "FTP server {0} already exists", model.Host));
                     return PartialView(model);
                     case UpdateStatusEnum.OK:
                     break;

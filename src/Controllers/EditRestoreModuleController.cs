@@ -29,7 +29,7 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
                 // Only SQL Server entries can be restored; other server types are refused before
                 // the form is built.
                 if (se.ServerType != ServerEntry.ServerTypeEnum.Sql)
-                    throw new Error(this.__ResStr("notFound", "Server entry {0} is not a SQL Server - Only SQL Server database restores are currently supported"), name);
+                    throw new Error(this.__ResStr("notSql", "Server entry {0} is not a SQL Server - Only SQL Server database restores are currently supported"), name);
                 model.SetData(se);
                 // SetData alone does not fill the SQL connection fields, server name or upload
                 // settings the form needs, so UpdateData runs after it.
@@ -127,12 +127,9 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
             [UIHint("Hidden"), ReadOnly()]
             public string ServerName { get; set; }
 
-            /// <summary>
-            /// Both submit strings use the "submit" resource key.
-            /// </summary>
             public bool __submitShown { get { return true; } }
             public string __submit { get { return this.__ResStr("submit", "Restore"); } }
-            public string __submitTT { get { return this.__ResStr("submit", "Click to restore the selected file to the database"); } }
+            public string __submitTT { get { return this.__ResStr("submitTT", "Click to restore the selected file to the database"); } }
 
             public ServerEntry GetData(ServerEntry data) {
                 ObjectSupport.CopyData(this, data, skipReadOnly:false);

@@ -145,9 +145,9 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
                         ModelState.AddModelError(nameof(model.EnableInterval), this.__ResStr("noSchedule", "No backup schedule has been selected - At least one backup schedule must be selected"));
                     }
                     // RunDateTime is compared with DateTime.UtcNow, so the posted value is
-                    // expected in UTC. A value one second in the past is rejected. The check uses
-                    // RunDateTime itself and not EnableRunDateTime.
-                    if (model.RunDateTime != null) {
+                    // expected in UTC. A value one second in the past is rejected. Only an enabled
+                    // one time backup is checked.
+                    if (model.EnableRunDateTime && model.RunDateTime != null) {
                         if (model.RunDateTime.Value < DateTime.UtcNow)
                             ModelState.AddModelError(nameof(model.RunDateTime), this.__ResStr("badRunTime", "The date/time for the one time backup is in the past"));
                     }
@@ -317,10 +317,9 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
             [Category("FTP Backup"), Caption("FTP Server"), Description("Defines the FTP server where backups are uploaded"), UIHint("Alnonix_DBBackupRestore_FTPServerId"), AdditionalMetadata("ShowSelect", true), SelectionRequiredIf(nameof(FTPEnabled), true)]
             public int FTPServer { get; set; }
             /// <summary>
-            /// This field is Required even when FTPEnabled is false, so a remote folder must always
-            /// be entered.
+            /// This field is only required when FTPEnabled is true.
             /// </summary>
-            [Category("FTP Backup"), Caption("Remote Folder"), Description("Defines the name of the remote folder - Must begin with / - If the remote folder doesn't exist, it is created when the next backup takes place"), UIHint("Text40"), StringLength(80), FTPFolderValidation, Required, Trim]
+            [Category("FTP Backup"), Caption("Remote Folder"), Description("Defines the name of the remote folder - Must begin with / - If the remote folder doesn't exist, it is created when the next backup takes place"), UIHint("Text40"), StringLength(80), FTPFolderValidation, RequiredIf(nameof(FTPEnabled), true), Trim]
             public string FTPFolder { get; set; }
             [Category("FTP Backup"), Caption("Retention Days"), Description("Defines how many days a backup is saved - After the specified number of days, expired backups are removed - Set to 0 to keep all backups indefinitely"), UIHint("IntValue4"), Range(0, 9999)]
             public int FTPRetention { get; set; }
@@ -409,6 +408,10 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
             /// </summary>
             public ServerEntry GetData(ServerEntry data) {
                 ObjectSupport.CopyData(this, data);
+                // A schedule turned off keeps no values, since its values alone turn it on.
+                if (!EnableInterval) data.Interval = null;
+                if (!EnableDailyBackups) data.DailyTimeOfDay1 = data.DailyTimeOfDay2 = data.DailyTimeOfDay3 = data.DailyTimeOfDay4 = null;
+                if (!EnableRunDateTime) data.RunDateTime = null;
                 switch (data.ServerType) {
                     case ServerEntry.ServerTypeEnum.Sql:
                         data.Databases = SQLDatabases;

@@ -59,6 +59,7 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
         /// alert describing the outcome.
         /// </summary>
         [AllowPost]
+        [ConditionalAntiForgeryToken]
         [ExcludeDemoMode]
         public async Task<ActionResult> ResendOptinMessage(string emailAddress) {
 

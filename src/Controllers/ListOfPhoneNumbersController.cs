@@ -84,10 +84,10 @@ namespace Alnonix.Modules.DBBackupRestore.Controllers {
         // OPT-IN Confirm
 
         [AllowPost]
+        [ConditionalAntiForgeryToken]
         [ExcludeDemoMode]
         public async Task<ActionResult> ResendOptinMessageAsync(string phoneNumber) {
-            // Throws unless a user is logged on; this action has no anti-forgery or resource
-            // attribute of its own.
+            // Throws unless a user is logged on; this action has no resource attribute of its own.
             Manager.NeedUser(); // only logged on users can send opt-in messages
 
             CommDataProvider commData = new CommDataProvider();

@@ -17,6 +17,8 @@ using YetaWF.Core.Upload;
 namespace Alnonix.Modules.DBBackupRestore.Controllers {
     public class UploadedFilesController : YetaWFController {
         [AllowPost]
+        [ResourceAuthorize("Alnonix_DBBackupRestore-AllowRestoreFileAjax")]
+        [ExcludeDemoMode]
         public async Task<ActionResult> UploadFile(IFormFile __filename, string filePath) {
             Manager.NeedUser(); // only logged on users can upload files
 

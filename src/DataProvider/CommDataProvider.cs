@@ -39,13 +39,14 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
             get {
                 if (_url == null) {
                     string areaName = AreaRegistration.CurrentPackage.AreaName;
-                    _url = Environment.GetEnvironmentVariable("Alnonix_DBBackupRestore_CommAPIUrl");
-                    if (string.IsNullOrWhiteSpace(_url))
-                        _url = WebConfigHelper.GetValue<string>(areaName, "CommAPIUrl");
-                    if (_url == null) throw new InternalError("CommAPIUrl not defined in AppSettings.json for area " + areaName);
+                    string url = Environment.GetEnvironmentVariable("Alnonix_DBBackupRestore_CommAPIUrl");
+                    if (string.IsNullOrWhiteSpace(url))
+                        url = WebConfigHelper.GetValue<string>(areaName, "CommAPIUrl");
+                    if (url == null) throw new InternalError("CommAPIUrl not defined in AppSettings.json for area " + areaName);
                     // A trailing slash is added because endpoint names such as "GetAccountInfo"
-                    // are appended directly to this address.
-                    _url = _url.AddSlashIfNone();
+                    // are appended directly to this address. The shared field is set only once
+                    // the address is complete.
+                    _url = url.AddSlashIfNone();
                 }
                 return _url;
             }

@@ -162,10 +162,10 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
         /// </summary>
         public static async Task<bool> GetSQLSupportedAsync() {
             if (_SQLSupported == null) {
-                // Set to false before the await so a failed or empty lookup still leaves a
-                // definite answer; true only when a non-blank backup query is configured.
-                _SQLSupported = false;
+                // Set only after the await, so no caller reads an unfinished answer and a failed
+                // lookup is tried again; true only when a non-blank backup query is configured.
                 Config config = await GetConfigAsync();
+                _SQLSupported = false;
                 if (!String.IsNullOrWhiteSpace(config.SQLBackupQuery))
                     _SQLSupported = true;
             }
@@ -179,8 +179,8 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
         /// </summary>
         public static async Task<bool> GetPostgresSupportedAsync() {
             if (_PostgresSupported == null) {
-                _PostgresSupported = false;
                 Config config = await GetConfigAsync();
+                _PostgresSupported = false;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
                     if (!String.IsNullOrWhiteSpace(config.PostgresPgDumpWindows) && System.IO.File.Exists(config.PostgresPgDumpWindows))
                         _PostgresSupported = true;
@@ -199,8 +199,8 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
         /// </summary>
         public static async Task<bool> GetMySQLSupportedAsync() {
             if (_MySQLSupported == null) {
-                _MySQLSupported = false;
                 Config config = await GetConfigAsync();
+                _MySQLSupported = false;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
                     if (!String.IsNullOrWhiteSpace(config.MySQLDumpWindows) && System.IO.File.Exists(config.MySQLDumpWindows))
                         _MySQLSupported = true;

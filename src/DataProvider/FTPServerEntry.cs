@@ -150,7 +150,7 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
                     ftpApiCred = new System.Net.NetworkCredential(userName, password);
                 else
                     ftpApiCred = new System.Net.NetworkCredential("anonymous", "anonymous");
-                FluentFTP.FtpClient ftpApiClient = new FluentFTP.FtpClient(host, port, ftpApiCred);
+                using FluentFTP.FtpClient ftpApiClient = new FluentFTP.FtpClient(host, port, ftpApiCred);
                 // Short timeouts of 3000 ms keep a test against an unreachable host from blocking
                 // the request for long.
                 ftpApiClient.ConnectTimeout = 3000;// 3 seconds

@@ -42,8 +42,8 @@ namespace Alnonix.Modules.DBBackupRestore.DataProvider {
             string sguid = tokens[0];
             string sprop = tokens[1];
             string srest = tokens[2];
-            // new Guid throws on a malformed first part rather than returning the error result.
-            string baseFolder = ModuleDefinition.GetModuleDataFolder(new Guid(sguid));
+            if (!Guid.TryParse(sguid, out Guid guid)) return error;
+            string baseFolder = ModuleDefinition.GetModuleDataFolder(guid);
             string file = Path.Combine(baseFolder, sprop, srest);
             // Rejects names whose property or file parts use ".." or rooted paths to resolve
             // outside the module data folder.

@@ -51,10 +51,10 @@ namespace Alnonix.Modules.DBBackupRestore.Scheduler {
             // find out what we're working with
             using (DataProvider.ServerEntryDataProvider serverDP = new DataProvider.ServerEntryDataProvider()) {
                 Logging.AddLog("Scheduler started restore of " + ServerRestoreName + " database " + ServerRestoreDB);
-                DataProvider.ServerEntry serverEntry = await serverDP.GetItemAsync(ServerRestoreName);
-                if (serverEntry == null)
-                    throw new InternalError("Database server " + ServerRestoreName + " not found");
                 try {
+                    DataProvider.ServerEntry serverEntry = await serverDP.GetItemAsync(ServerRestoreName);
+                    if (serverEntry == null)
+                        throw new InternalError("Database server " + ServerRestoreName + " not found");
                     // just like the restore action
                     Restore.RestoreDatabase restDB = new Restore.RestoreDatabase();
                     // Errors are reported in the results rather than thrown, and each one is
@@ -84,17 +84,21 @@ namespace Alnonix.Modules.DBBackupRestore.Scheduler {
         /// This allows an immediate return to the user, the actual restore being done in the background.
         /// </summary>
         public static async Task ScheduleRestoreAsync(string serverName, string database, string fileName) {
-            // Any one non-blank value counts as a queued or running restore, so only one restore
-            // can wait at a time.
-            if (!string.IsNullOrWhiteSpace(ServerRestoreName) || !string.IsNullOrWhiteSpace(ServerRestoreDB) || !string.IsNullOrWhiteSpace(ServerRestoreFileName))
-                throw new InternalError("A restore is already scheduled/in progress");
-            // The values must be set before the event is triggered, or RestoreAsync finds them
-            // blank and returns.
-            ServerRestoreName = serverName;
-            ServerRestoreDB = database;
-            ServerRestoreFileName = fileName;
+            // The check and the values are taken together, so two requests can't both pass.
+            lock (ScheduleLock) {
+                // Any one non-blank value counts as a queued or running restore, so only one restore
+                // can wait at a time.
+                if (!string.IsNullOrWhiteSpace(ServerRestoreName) || !string.IsNullOrWhiteSpace(ServerRestoreDB) || !string.IsNullOrWhiteSpace(ServerRestoreFileName))
+                    throw new InternalError("A restore is already scheduled/in progress");
+                // The values must be set before the event is triggered, or RestoreAsync finds them
+                // blank and returns.
+                ServerRestoreName = serverName;
+                ServerRestoreDB = database;
+                ServerRestoreFileName = fileName;
+            }
             await SchedulerSupport.RunItemAsync(EventName);
         }
+        private static readonly object ScheduleLock = new object();
 
         /// <summary>
         /// Static, so the values are shared by every instance. Only this class can change them.

@@ -125,18 +125,21 @@ namespace DBBackupRestore.Tests {
         [Fact]
         public async Task PostgresBacksUpToFolderAsTarGzAndToANewFtpFolderAsZip() {
             BackupAll.RunCommand("/usr/bin/psql", "postgresql://ubackup:ubackup@127.0.0.1:5432/postgres -q -c \"DROP DATABASE IF EXISTS dbbr_bk\" -c \"CREATE DATABASE dbbr_bk\"");
-            BackupAll.RunCommand("/usr/bin/psql", "postgresql://ubackup:ubackup@127.0.0.1:5432/dbbr_bk -q -c \"CREATE TABLE marker(v text); INSERT INTO marker VALUES ('pg-marker-17')\"");
-            await ConfigAsync(null);
+            BackupAll.RunCommand("/usr/bin/psql", "postgresql://ubackup:ubackup@127.0.0.1:5432/dbbr_bk -q -c \"CREATE TABLE marker(v text); INSERT INTO marker VALUES ('pg-marker-17'); " +
+                "DO $$BEGIN FOR i IN 1..2000 LOOP EXECUTE format('CREATE TABLE t%s(v int)', i); END LOOP; END$$\"");
+            // pg_dump's progress for 2000 tables outgrows the standard error pipe's buffer
+            await ConfigAsync(c => c.PostgresPgDumpArguments += " --verbose");
             using ServerProcess ftp = await StartFtpAsync();
             ServerEntry s = Entry("pg1", ServerEntry.ServerTypeEnum.Postgres, "dbbr_bk");
             s.FolderCompressFormat = Fmt.TarGzip;
             s.FTPEnabled = true; s.FTPServer = await FtpEntryAsync(ftp.Port); s.FTPFolder = "/pg/new"; s.FTPCompressFormat = Fmt.Zip;
             await StoreAsync(s);
 
-            BackupAll.BackupInfo info = await BackupAsync("pg1");
+            BackupAll.BackupInfo info = await BackupAsync("pg1").WaitAsync(TimeSpan.FromMinutes(1));
 
             Assert.True(info.Success, string.Join("\n", info.ErrorMessages));
             Assert.Contains(info.InfoMessages, m => m.EndsWith("Creating remote folder /pg/new"));
+            Assert.Contains(info.InfoMessages, m => m.Contains("dumping contents of table \"public.t2000\""));
             AssertDump(s.FolderLocation, "pg1", ".pgsql", "pg-marker-17");
             AssertDump(Path.Combine(Root, "ftp/pg/new"), "pg1", ".pgsql", "pg-marker-17");
             Assert.EndsWith(".tar.gz", Directory.GetFiles(s.FolderLocation).Single());

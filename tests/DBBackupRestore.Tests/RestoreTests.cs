@@ -13,10 +13,14 @@ using Alnonix.Modules.DBBackupRestore.Modules;
 using Alnonix.Modules.DBBackupRestore.Scheduler;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using YetaWF.Core.Scheduler;
 using YetaWF.Core.Support;
+using YetaWF.Modules.Identity.DataProvider;
+using YetaWF.Modules.Identity.Modules;
 
 namespace DBBackupRestore.Tests {
 
@@ -93,9 +97,12 @@ namespace DBBackupRestore.Tests {
             return await Site.AdminClientAsync();
         }
 
-        private static async Task<string> UploadAsync(HttpClient client, string file) {
+        private static Task<HttpResponseMessage> PostUploadAsync(HttpClient client, string file) {
             MultipartFormDataContent content = new MultipartFormDataContent { { new ByteArrayContent(File.ReadAllBytes(file)), "__filename", Path.GetFileName(file) } };
-            return await (await client.PostAsync(UploadUrl, content)).Content.ReadAsStringAsync();
+            return client.PostAsync(UploadUrl, content);
+        }
+        private static async Task<string> UploadAsync(HttpClient client, string file) {
+            return await (await PostUploadAsync(client, file)).Content.ReadAsStringAsync();
         }
 
         private static async Task<string> RestoreAsync(HttpClient client, string server, bool newDB, string database, string file) {
@@ -158,12 +165,21 @@ namespace DBBackupRestore.Tests {
             HttpClient client = await SetUpAsync("restore-sql");
             string file = Path.Combine(Sql.Folder, "upload test.bak");
             File.WriteAllText(file, "backup");
-            Assert.Contains("You must be logged on to use this function", await UploadAsync(Site.NewClient(), file));
+            Assert.StartsWith(SiteFixture.ModuleUrl(typeof(LoginModule)), (await PostUploadAsync(Site.NewClient(), file)).Headers.Location.ToString());
+            // a signed-in user without the restore right is refused too
+            using (IServiceScope scope = Site.Factory.Services.CreateScope())
+                await SiteFixture.InSiteAsync(() => scope.ServiceProvider.GetRequiredService<UserManager<UserDefinition>>().CreateAsync(
+                    new UserDefinition { UserName = "plain", Email = "plain@example.com", UserStatus = UserStatusEnum.Approved }, "Plain#Pass1"));
+            HttpClient plain = Site.NewClient();
+            await SiteFixture.PostFormAsync(plain, "/YetaWF/LoginModule/Login_Partial", new Dictionary<string, string> { { "UserName", "plain" }, { "Password", "Plain#Pass1" } });
+            Assert.Equal(HttpStatusCode.Forbidden, (await PostUploadAsync(plain, file)).StatusCode);
             Assert.False(File.Exists(Path.Combine(Sql.Temp, "upload test.bak")));
 
             await UploadAsync(client, file);
             Assert.Equal("backup", File.ReadAllText(Path.Combine(Sql.Temp, "upload test.bak")));
             Assert.Contains("<span class='yt_string'>upload test.bak</span>", await client.GetStringAsync(PageUrl("restore-sql")));
+            // the form shown again keeps the chosen file in its name box
+            Assert.Matches("<div class='t_name'>\\s*<span class='yt_text' id='\\w+'>upload test.bak</span>", await RestoreAsync(client, "restore-sql", false, "", "upload test.bak"));
 
             HttpResponseMessage resp = await SiteFixture.PostFormAsync(client, RemoveUrl, new Dictionary<string, string> { { "filename", "upload test.bak" } });
             Assert.Contains("File upload test.bak successfully deleted", await resp.Content.ReadAsStringAsync());
@@ -188,6 +204,9 @@ namespace DBBackupRestore.Tests {
             }
             Assert.Contains("Restore of SQL database Never failed", await WaitForRestoreAsync());
             Assert.False(Directory.Exists(Path.Combine(Sql.Data, "Never")));
+            // a server removed before the scheduler runs frees the slot too
+            await SiteFixture.InSiteAsync(async () => { await ScheduledRestore.ScheduleRestoreAsync("restore-removed", "Gone", "none.bak"); return 0; });
+            await WaitForRestoreAsync();
         }
 
         [Fact]

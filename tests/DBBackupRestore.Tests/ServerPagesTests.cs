@@ -99,7 +99,7 @@ public class ServerPagesTests {
             Assert.Contains(error, html);
 
         string[] good = Pages.ServerForm("add1", "Postgres", 5432, "PostgresDatabases", Pages.Db, "FolderEnabled", "true", "FolderLocation", Site.DataFolder,
-            "EnableRunDateTime", "true", "NotificationEmails.index", "k", "NotificationEmails[k].Email", "ops@example.com", "RunDateTime");
+            "EnableRunDateTime", "true", "NotificationEmails.index", "k", "NotificationEmails[k].Email", "ops@example.com", "Interval", "1.00:00:00", "RunDateTime");
         (_, html) = await Pages.PostAsync(client, Add, good.Append("2001-01-01T10:00").ToArray());
         Assert.Contains("The date/time for the one time backup is in the past", html);
 
@@ -107,6 +107,7 @@ public class ServerPagesTests {
         Assert.Contains("The email addresses have been saved but we can't contact", html);
         ServerEntry saved = await Pages.EntryAsync("add1");
         Assert.Equal((ServerEntry.ServerTypeEnum.Postgres, Pages.Db, "ops@example.com"), (saved.ServerType, saved.Databases.Single(), saved.NotificationEmails.Single().Email));
+        Assert.Null(saved.Interval); // posted by its hidden row, while Enable Backup Frequency is off
     }
 
     [Fact]
@@ -133,6 +134,7 @@ public class ServerPagesTests {
 
         (_, html) = await Pages.PostAsync(client, Edit, Pages.ServerForm("edit1b", "MySQL", 3306, "OriginalName", "edit1",
             "MySQLDatabases", Pages.Db, "MySQLDatabases", Pages.Db + "2", "FolderEnabled", "true", "FolderLocation", Site.DataFolder, "WeeklyDay", "Monday", "WeeklyTimeOfDay", "03:30",
+            "Interval", "1.00:00:00", "DailyTimeOfDay1", "01:00", "RunDateTime", "2001-01-01T10:00", // hidden rows of the schedules turned off
             "NotificationEmails.index", "0", "NotificationEmails[0].Email", "a@example.com", "NotificationEmails.index", "x", "NotificationEmails[x].Email", "b@example.com",
             "NotificationPhones.index", "p", "NotificationPhones[p].PhoneNumber", "+15555550100", "NotificationPhones[p].DisplayNumber", "(555) 555-0100"));
         Assert.Contains("The email addresses have been saved but we can't contact", html);
@@ -141,7 +143,7 @@ public class ServerPagesTests {
         Assert.Equal(new[] { Pages.Db, Pages.Db + "2" }, saved.Databases);
         Assert.Equal(new[] { "a@example.com", "b@example.com" }, saved.NotificationEmails.Select(e => e.Email));
         Assert.Equal("+15555550100", saved.NotificationPhones.Single().PhoneNumber);
-        Assert.Equal((DayOfWeek.Monday, "03:30", null), (saved.WeeklyDay, saved.WeeklyTimeOfDay.ToString(), saved.Interval));
+        Assert.Equal((DayOfWeek.Monday, "03:30", null, null, null), (saved.WeeklyDay, saved.WeeklyTimeOfDay.ToString(), saved.Interval, saved.DailyTimeOfDay1, saved.RunDateTime));
     }
 
     [Fact]
